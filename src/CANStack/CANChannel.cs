@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+
+using Ixxat.Vci3.Bal.Can;
+
+namespace CANStack
+{
+    /// <summary>
+    /// One COB-ID with its mask, plus the last received payload, which Transmit also sends back
+    /// out.
+    /// </summary>
+    public class CANchannel
+    {
+        public byte chnNo;
+        public UInt32 COBID;
+        public UInt32 mask;
+        public UInt16 dataLength;
+        public delegate void ReceiveCallback();
+        private event ReceiveCallback f;
+        /// <summary>
+        /// Handlers are added and removed with a compare-exchange loop, so concurrent subscribers
+        /// do not overwrite each other's delegate lists and no lock is needed.
+        /// </summary>
+        public event ReceiveCallback callback
+        {
+            add
+            {
+                ReceiveCallback p, q;
+
+                p = f;
+                do
+                {
+                    q = p;
+                    ReceiveCallback r = (ReceiveCallback)Delegate.Combine(q, value);
+                    p = System.Threading.Interlocked.CompareExchange<ReceiveCallback>(ref f, r, q);
+
+                } while (p != q);
+            }
+
+            remove
+            {
+                ReceiveCallback p, q;
+
+                p = f;
+                do
+                {
+                    q = p;
+                    ReceiveCallback r = (ReceiveCallback)Delegate.Remove(q, value);
+                    p = System.Threading.Interlocked.CompareExchange<ReceiveCallback>(ref f, r, q);
+                  
+                } while (p != q);
+            }
+        }
+
+        public Byte[] data = new Byte[8];
+        public CanMessage messageReceive = new CanMessage();
+
+        private ICanMessageWriter messageWriter;
+
+        public CANchannel(byte chnNo, UInt32 COBID, UInt32 mask) 
+        {
+            this.chnNo = chnNo;
+            this.COBID = COBID;
+            this.mask = mask;
+        }
+
+        public void ReceiveDefault()
+        {
+        }
+
+        public void SetMessageWriter(ICanMessageWriter messageWriter)
+        {
+            this.messageWriter = messageWriter;
+        }
+
+       
+
+        /// <summary>
+        /// The copy and callback run under the channel lock, so a handler reading data sees one
+        /// complete frame. Receive throws if no handler is attached.
+        /// </summary>
+        public void Receive(CanMessage message)
+        {
+            
+            lock(this)
+            {
+ 
+              messageReceive = new CanMessage();
+              messageReceive = message;
+
+              dataLength = (UInt16)message.DataLength;
+
+              // data holds 8 bytes, so the DataLength of a classic CAN frame (0 to 8) always fits.
+              for (int i = 0; i < (message.DataLength); i++)
+              {
+                     data[i] = message[i];
+              }
+
+              f();
+
+            }
+                
+        }
+
+        public Boolean Transmit()
+        {
+            CanMessage txMsg = new CanMessage();
+
+            /* send message to all stations */
+            txMsg.TimeStamp = 0;
+            txMsg.Identifier = COBID;
+            txMsg.FrameType = CanMsgFrameType.Data;
+            txMsg.DataLength = (byte)dataLength;
+            // Self-reception is on here, unlike TransmitData, so the sent frame also comes back to
+            // the receiver. SetMessageWriter must be called first.
+            txMsg.SelfReceptionRequest = true;
+
+            for (int k = 0; k < (dataLength); k++)
+            {
+                txMsg[k] = data[k];
+            }
+
+            return messageWriter.SendMessage(txMsg);
+        }
+
+    }
+}
