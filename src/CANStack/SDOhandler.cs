@@ -834,8 +834,8 @@ namespace CANStack
                     {
                         IBalObject mBal = canbus.mDevice.OpenBusAccessLayer();
                         mCanChn_SDO_thread = mBal.OpenSocket(0, typeof(ICanChannel)) as ICanChannel;
-                        int bitrate = canbus.bitRate;
-                        canbus.bitRate = bitrate;
+                        int bitrate = canbus.get_bitRate();
+                        canbus.set_bitRate(bitrate);
                         mCanChn_SDO_thread.Initialize(126, 126, false);
                         mCanChn_SDO_thread.Deactivate();
                         SDO_rxChannel = mCanChn_SDO_thread.GetMessageReader();

@@ -71,8 +71,15 @@ namespace TCP_server_service
         protected override void OnStart(string[] args)
         {
             name_service = this.ServiceName;
-            // Asks the service control manager for 180000 ms (3 minutes) of extra start time.
-            base.RequestAdditionalTime(180000);
+            // Asks the service control manager for 180000 ms (3 minutes) of extra start time;
+            // a host that does not implement the call (Mono's mono-service) starts without it.
+            try
+            {
+                base.RequestAdditionalTime(180000);
+            }
+            catch (NotImplementedException)
+            {
+            }
             System.Diagnostics.EventLog.WriteEntry(name_service, "Server starting");
             server = new SynchronousSocketListener();
             // Only starts the listener thread and returns, so "started successfully" is logged

@@ -11,7 +11,7 @@ namespace Tcp_server_queue
    /// All instances share one static writer and one static mutex, so every logger writes to
    /// whichever file was opened last.
    /// </summary>
-   public class FileLogger
+   public class FileLogger : ILogger
    {
        
        public static StreamWriter output;

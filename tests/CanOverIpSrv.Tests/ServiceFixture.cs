@@ -1,0 +1,97 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Tcp_server_queue;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CanOverIpSrv.Tests
+{
+    /// <summary>
+    /// Starts the real listener once for the whole run, on a port of its own, and stops it at the
+    /// end; the listener's state is static, so it lives for the process.
+    /// </summary>
+    public class ServiceFixture : IDisposable
+    {
+        public const int Port = 2296;
+        private readonly SynchronousSocketListener server = new SynchronousSocketListener();
+
+        public ServiceFixture()
+        {
+            SynchronousSocketListener.ListenPort = Port;
+            server.startServer("CanOverIpSrv");
+        }
+
+        /// <summary>Waits until the clients of the test before have been dropped by the service.</summary>
+        public void WaitIdle()
+        {
+            for (int i = 0; i < 200 && SynchronousSocketListener.client_connected.Count > 0; i++)
+                Thread.Sleep(10);
+        }
+
+        public void Dispose()
+        {
+            server.stopServer("CanOverIpSrv");
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+
+    /// <summary>A TCP client of the service, as its users have it.</summary>
+    public sealed class Client : IDisposable
+    {
+        private readonly TcpClient tcp;
+        private readonly byte[] buffer = new byte[8192];
+
+        public Client(int port = ServiceFixture.Port)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    tcp = new TcpClient("127.0.0.1", port);
+                    return;
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        public bool Closed { get; private set; }
+
+        /// <summary>Reads until the text holds <paramref name="until"/>, the peer closes, or ms pass.</summary>
+        public string Read(string until = null, int ms = 3000)
+        {
+            var text = new StringBuilder();
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!Closed && DateTime.UtcNow < deadline && (until == null || !text.ToString().Contains(until)))
+            {
+                if (!tcp.Client.Poll(10000, SelectMode.SelectRead))
+                    continue;
+                int n = tcp.GetStream().Read(buffer, 0, buffer.Length);
+                Closed = n == 0;
+                text.Append(Encoding.ASCII.GetString(buffer, 0, n));
+            }
+            return text.ToString();
+        }
+
+        public string Send(string command, string until = "\r")
+        {
+            byte[] line = Encoding.ASCII.GetBytes(command + "\r");
+            tcp.GetStream().Write(line, 0, line.Length);
+            return until == null ? "" : Read(until);
+        }
+
+        public void Dispose()
+        {
+            tcp.Close();
+        }
+    }
+}
