@@ -954,8 +954,6 @@ namespace CANStack
                                 entryA.setIndex(index_rtr);
                                 entryA.setSubIndex(subindex_rtr);
                                 timeout = int.Parse(timeout_rising, System.Globalization.NumberStyles.AllowHexSpecifier);
-                                SDO_network.GetAccessControl();
-                                SDO_network.SetAccessControl(SDO_network.GetAccessControl());
                                 SDO_network.Reset();
                                 sdo_download = true;
                                 sdo_upload = false;
@@ -1091,8 +1089,6 @@ namespace CANStack
                                 timeout = int.Parse(timeout_rising, System.Globalization.NumberStyles.AllowHexSpecifier);
 
 
-                                SDO_network.GetAccessControl();
-                                SDO_network.SetAccessControl(SDO_network.GetAccessControl());
                                 SDO_network.Reset();
 
                                 if (nodeid < 0 || nodeid >= Client_mux.Length)

@@ -286,8 +286,6 @@ namespace Tcp_server_queue
                         // because the return value of WaitOne is not checked.
                         if (sdoHandlerChannel.SDO_network != null)
                         {
-                            sdoHandlerChannel.SDO_network.GetAccessControl();
-                            sdoHandlerChannel.SDO_network.SetAccessControl(sdoHandlerChannel.SDO_network.GetAccessControl());
                             sdoHandlerChannel.SDO_network.WaitOne(5000);
                             interface_can_open(data_to_parser, sdoHandlerChannel, IDThread, networkStream, Client_mux);
                         }

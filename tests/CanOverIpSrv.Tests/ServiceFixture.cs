@@ -66,6 +66,15 @@ namespace CanOverIpSrv.Tests
 
         public bool Closed { get; private set; }
 
+        /// <summary>A client that has found the adapter and enabled the line.</summary>
+        public static Client Enabled()
+        {
+            var client = new Client();
+            client.Send("i");
+            client.Send("a,0,1");
+            return client;
+        }
+
         /// <summary>Reads until the text holds <paramref name="until"/>, the peer closes, or ms pass.</summary>
         public string Read(string until = null, int ms = 3000)
         {

@@ -1,0 +1,50 @@
+using System.Text;
+using Xunit;
+
+namespace CanOverIpSrv.Tests
+{
+    [Collection("service")]
+    public class SdoTests
+    {
+        public SdoTests(ServiceFixture service)
+        {
+            service.WaitIdle();
+        }
+
+        [Fact]
+        public void UploadsExpeditedThenSegmented()
+        {
+            using (Client client = Client.Enabled())
+            using (var node = new SdoNode())
+            {
+                node.Od[(0x1000, 0)] = SdoNode.Hex("92010200");
+                node.Od[(0x1008, 0)] = Encoding.ASCII.GetBytes("CanOverIp node5");
+                Assert.Equal("CO,00,P,5,92010200\r", client.Send("co,0,u,5,1000,00,7d0"));
+                Assert.Equal("CO,0,P,5,43616e4f7665724970206e6f646535\r", client.Send("co,0,u,5,1008,00,7d0"));
+                Assert.Equal("Z,0,1,007d,0,0,0\r", client.Send("s,0"));
+            }
+        }
+
+        [Fact]
+        public void DownloadsExpedited()
+        {
+            using (Client client = Client.Enabled())
+            using (var node = new SdoNode())
+            {
+                Assert.Equal("CO,0,C,5\r", client.Send("co,0,d,5,2000,01,1234,7d0"));
+                Assert.Equal(SdoNode.Hex("1234"), node.Value(0x2000, 1));
+            }
+        }
+
+        [Fact]
+        public void ReportsAbortFromTheNodeAndTimeoutWithoutOne()
+        {
+            using (Client client = Client.Enabled())
+            using (new SdoNode())
+            {
+                Assert.Equal("CO,0,A,5,R,6020000\r", client.Send("co,0,u,5,3000,00,7d0"));
+                Assert.Equal("CO,0,A,6,L,5040000\r", client.Send("co,0,u,6,1000,00,1f4"));
+            }
+        }
+    }
+}
