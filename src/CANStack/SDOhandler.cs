@@ -558,7 +558,7 @@ namespace CANStack
                                 else
                                 {
                                     SEG_MODE_SEND = (0 & 0xFF);
-                                    if (datasize > 8)
+                                    if (datasize > NR_BYTE_SEG)
                                     {
                                         iIteration = 0;
                                     }
@@ -659,7 +659,7 @@ namespace CANStack
                                             }
                                             else
                                             {
-                                                if (iSegCount > cstRxThreadTimeout)
+                                                if ((ui8DownloadMsg & SDO_SEGMENT_DOWNLOAD_NOT_STILL) == 0)
                                                 {
                                                     for (int j = 0; j < NR_BYTE_SEG; j++)
                                                     {

@@ -37,6 +37,17 @@ namespace CanOverIpSrv.Tests
         }
 
         [Fact]
+        public void DownloadsSegmentedWithItsLastSegment()
+        {
+            using (Client client = Client.Enabled())
+            using (var node = new SdoNode())
+            {
+                Assert.Equal("CO,0,C,5\r", client.Send("co,0,d,5,2004,00,0102030405060708090a,7d0"));
+                Assert.Equal(SdoNode.Hex("0102030405060708090a"), node.Value(0x2004, 0));
+            }
+        }
+
+        [Fact]
         public void ReportsAbortFromTheNodeAndTimeoutWithoutOne()
         {
             using (Client client = Client.Enabled())
