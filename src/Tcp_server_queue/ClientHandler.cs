@@ -2408,7 +2408,7 @@ namespace Tcp_server_queue
             temp_string.Append(temp_ID_SDO.ToString("x"));
             temp_string.Append(",");
             StringBuilder data_str = new StringBuilder(sdoHandlerChannel.buffer_DataReceived_SDOUpload.Length);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < 8 && i < sdoHandlerChannel.buffer_DataReceived_SDOUpload.Length; i++)
                 temp_Data[i] = sdoHandlerChannel.buffer_DataReceived_SDOUpload[i];
             // The whole upload buffer is emitted as hex, two digits per byte, with no length
             // limit.

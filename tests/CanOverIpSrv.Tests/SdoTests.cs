@@ -21,6 +21,8 @@ namespace CanOverIpSrv.Tests
                 node.Od[(0x1008, 0)] = Encoding.ASCII.GetBytes("CanOverIp node5");
                 Assert.Equal("CO,00,P,5,92010200\r", client.Send("co,0,u,5,1000,00,7d0"));
                 Assert.Equal("CO,0,P,5,43616e4f7665724970206e6f646535\r", client.Send("co,0,u,5,1008,00,7d0"));
+                node.Od[(0x1009, 0)] = SdoNode.Hex("01020304050607");
+                Assert.Equal("CO,0,P,5,01020304050607\r", client.Send("co,0,u,5,1009,00,7d0"));
                 Assert.Equal("Z,0,1,007d,0,0,0\r", client.Send("s,0"));
             }
         }
