@@ -284,6 +284,10 @@ namespace Tcp_server_queue
                         // The lock keeps senders that share this writer from calling SendMessage
                         // at the same time.
                         flag_return = txChannel.SendMessage(txMsg);
+                        // While transmit notification is on, the sent frame waits in
+                        // queueCanMessage_TX for its "N," or "P," line.
+                        if (flag_return && TX_COB_notification)
+                            queueCanMessage_TX.Enqueue(txMsg);
                     }
                 }
                 else

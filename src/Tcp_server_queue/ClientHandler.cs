@@ -407,6 +407,20 @@ namespace Tcp_server_queue
                     // only sent from the thread that issued the command.
                     threadNumber = System.Threading.Thread.CurrentThread.ManagedThreadId;//returns the initial callee thread
                     canOverIp.prepare_data_to_CanOverIp(words, txChannel, numberClient, sdoHandlerChannel, threadNumber, networkStream, Client_mux);
+                    // The frame just sent is announced before the reply: "N," after "t", "P," after "r".
+                    if (canOverIp.command == "t")
+                    {
+                        TX_notification(canDriverIxxat);
+                    }
+                    else if (canOverIp.command == "r" && canDriverIxxat.queueCanMessage_TX != null)
+                    {
+                        bool remoteFrameSent = false;
+                        CanMessage remoteFrame = canDriverIxxat.queueCanMessage_TX.Dequeue(ref remoteFrameSent);
+                        if (remoteFrameSent)
+                        {
+                            SynchronousSocketListener.RTR_notification(canDriverIxxat, remoteFrame);
+                        }
+                    }
                     if (canDriverIxxat.Enable_interface)
                     {
                         // The CAN channel and receive thread are started lazily, on the first
