@@ -72,6 +72,14 @@ namespace CANStack
 
         public ODEntry(BasicObject basic)
         {
+            setName(basic.getName());
+            setDataType(basic.getCANOpenType());
+            setAccessType(basic.getAccessType());
+            setDefaultValue(basic.getDefaultValue());
+            // As in copyAttributes, the value starts as the default string.
+            value = defaultValue;
+            byteSize = basic.getDataSize();
+            objectType = OBJECT_TYPE_VARIABLE;
         }
 
         protected void copyAttributes(ODEntry o)
