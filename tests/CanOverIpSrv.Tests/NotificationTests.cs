@@ -5,11 +5,6 @@ namespace CanOverIpSrv.Tests
     [Collection("service")]
     public class NotificationTests
     {
-        public NotificationTests(ServiceFixture service)
-        {
-            service.WaitIdle();
-        }
-
         [Fact]
         public void NotifiesSentFramesWhileTransmitNotificationIsOn()
         {

@@ -6,11 +6,6 @@ namespace CanOverIpSrv.Tests
     [Collection("service")]
     public class SdoTests
     {
-        public SdoTests(ServiceFixture service)
-        {
-            service.WaitIdle();
-        }
-
         [Fact]
         public void UploadsExpeditedThenSegmented()
         {

@@ -24,13 +24,6 @@ namespace CanOverIpSrv.Tests
             server.startServer("CanOverIpSrv");
         }
 
-        /// <summary>Waits until the clients of the test before have been dropped by the service.</summary>
-        public void WaitIdle()
-        {
-            for (int i = 0; i < 200 && SynchronousSocketListener.client_connected.Count > 0; i++)
-                Thread.Sleep(10);
-        }
-
         public void Dispose()
         {
             server.stopServer("CanOverIpSrv");
@@ -55,16 +48,24 @@ namespace CanOverIpSrv.Tests
                 try
                 {
                     tcp = new TcpClient("127.0.0.1", port);
-                    return;
+                    break;
                 }
                 catch (SocketException) when (tries < 100)
                 {
                     Thread.Sleep(50);
                 }
             }
+            for (int i = 0; i < 200 && port == ServiceFixture.Port && Handler == null; i++)
+            {
+                Handler = SynchronousSocketListener.client_connected.Find(h => h != null && h.ClientSocket.Client.RemoteEndPoint.Equals(tcp.Client.LocalEndPoint));
+                Thread.Sleep(Handler == null ? 10 : 0);
+            }
         }
 
         public bool Closed { get; private set; }
+
+        /// <summary>The service's handler of this connection, when it runs in this process.</summary>
+        public ClientHandler Handler { get; private set; }
 
         /// <summary>A client that has found the adapter and enabled the line.</summary>
         public static Client Enabled()
@@ -98,9 +99,11 @@ namespace CanOverIpSrv.Tests
             return until == null ? "" : Read(until);
         }
 
+        /// <summary>Closes the connection and waits until the service has cleaned up after it.</summary>
         public void Dispose()
         {
             tcp.Close();
+            Handler?.ThreadTask.Join(5000);
         }
     }
 }

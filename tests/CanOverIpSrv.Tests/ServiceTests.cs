@@ -5,11 +5,6 @@ namespace CanOverIpSrv.Tests
     [Collection("service")]
     public class ServiceTests
     {
-        public ServiceTests(ServiceFixture service)
-        {
-            service.WaitIdle();
-        }
-
         [Fact]
         public void FindsTheAdapterAndEnablesTheLine()
         {
