@@ -1244,6 +1244,10 @@ namespace CANStack
                         {
                             case CanMsgFrameType.Data:
                                 {
+                                    if (SDO_canMessage.get_Data(0) == SDO_ABORT)
+                                    {
+                                        codeErrorEmergency = (SDO_canMessage.get_Data(7) << 24) + (SDO_canMessage.get_Data(6) << 16) + (SDO_canMessage.get_Data(5) << 8) + SDO_canMessage.get_Data(4);
+                                    }
                                     if (!SDO_canMessage.RemoteTransmissionRequest)
                                     {
                                         foreach (CANchannel ch in channelList)
@@ -1255,10 +1259,6 @@ namespace CANStack
                                                 counterSDO_senddata++;
                                             }
                                         }
-                                    }
-                                    if (SDO_canMessage.get_Data(0) == SDO_ABORT)
-                                    {
-                                        codeErrorEmergency = (SDO_canMessage.get_Data(7) << 24) + (SDO_canMessage.get_Data(6) << 16) + (SDO_canMessage.get_Data(5) << 8) + SDO_canMessage.get_Data(4);
                                     }
                                 }
                                 break;
