@@ -442,6 +442,7 @@ namespace CANStack
                                 if (!wh.WaitOne(sdo_timeout_ms))
                                 {
                                     res = SDO_TIMEOUT;
+                                    commandCByte = 0x01;
                                 }
                                 else
                                 {
@@ -474,7 +475,6 @@ namespace CANStack
                                 }
                             }
                             sdo_segmented_finished = true;
-                            res = SDO_CONFIRMED;
                             break;
                     }
                 }

@@ -16,6 +16,8 @@ namespace CanOverIpSrv.Tests
     public sealed class SdoNode : IDisposable
     {
         public readonly ConcurrentDictionary<(int, int), byte[]> Od = new ConcurrentDictionary<(int, int), byte[]>();
+        /// <summary>When set, every upload segment after the first is answered with it; empty is no answer.</summary>
+        public volatile byte[] Interrupt;
         private readonly Client client = new Client();
         private readonly Thread thread;
         private readonly int nodeId;
@@ -45,7 +47,8 @@ namespace CanOverIpSrv.Tests
                 {
                     pending = pending.Substring(m.Index + m.Length);
                     byte[] reply = Answer(Hex(m.Groups[1].Value));
-                    client.Send(string.Format("t,0,{0:x},{1}", 0x580 + nodeId, BitConverter.ToString(reply).Replace("-", "")), null);
+                    if (reply.Length > 0)
+                        client.Send(string.Format("t,0,{0:x},{1}", 0x580 + nodeId, BitConverter.ToString(reply).Replace("-", "")), null);
                 }
             }
         }
@@ -63,6 +66,8 @@ namespace CanOverIpSrv.Tests
                         return new byte[] { 0x43, d[1], d[2], d[3] }.Concat(upload).Concat(new byte[4 - upload.Length]).ToArray();
                     return new byte[] { 0x41, d[1], d[2], d[3], (byte)upload.Length, (byte)(upload.Length >> 8), 0, 0 };
                 case 3: // upload segment
+                    if (Interrupt != null && uploadPos > 0)
+                        return Interrupt;
                     byte[] chunk = upload.Skip(uploadPos).Take(7).ToArray();
                     uploadPos += chunk.Length;
                     int last = uploadPos >= upload.Length ? 1 : 0;

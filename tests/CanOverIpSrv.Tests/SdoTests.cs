@@ -45,6 +45,22 @@ namespace CanOverIpSrv.Tests
         }
 
         [Fact]
+        public void SegmentedUploadEndsOnAbortOrSilenceOfTheNode()
+        {
+            using (Client client = Client.Enabled())
+            using (var node = new SdoNode())
+            {
+                node.Od[(0x2008, 0)] = Encoding.ASCII.GetBytes("0123456789abcdefghij");
+                node.Interrupt = SdoNode.Hex("8008200000000008");
+                Assert.Equal("CO,0,A,5,R,8000000\r", client.Send("co,0,u,5,2008,00,7d0"));
+                node.Interrupt = new byte[0];
+                Assert.Equal("CO,0,A,5,L,5040000\r", client.Send("co,0,u,5,2008,00,1f4"));
+                node.Interrupt = null;
+                Assert.Equal("CO,0,P,5,303132333435363738396162636465666768696a\r", client.Send("co,0,u,5,2008,00,7d0"));
+            }
+        }
+
+        [Fact]
         public void ReportsAbortFromTheNodeAndTimeoutWithoutOne()
         {
             using (Client client = Client.Enabled())
