@@ -134,8 +134,9 @@ namespace Tcp_server_queue
         }
 
         /// <summary>
-        /// This is the worker loop. It reads until the client sends "q", the peer closes (a read
-        /// returns 0) or an IOException occurs, and each way out does its own cleanup.
+        /// This is the worker loop. It reads until the client sends "q", a reply cannot be written,
+        /// the peer closes (a read returns 0) or an IOException occurs, and each way out does its
+        /// own cleanup.
         /// </summary>
         public void Process()
         {
@@ -167,7 +168,7 @@ namespace Tcp_server_queue
                         dataReceived = sb.Append(Encoding.UTF8.GetString(bytes, 0, NameLength));
                         // Every complete command in the buffer is handled before the next read, so
                         // several commands in one packet are all processed.
-                        while (sb.Length > 0)
+                        while (sb.Length > 0 && ContinueProcess)
                         {
                             sdata = dataReceived.ToString();
 
@@ -215,9 +216,9 @@ namespace Tcp_server_queue
                                 }
                             }
                         }
-                    } while (canOverIp.command != "q");
-                    // Reached after "q". This path closes the socket and channels but does not
-                    // remove the client from the listener list.
+                    } while (canOverIp.command != "q" && ContinueProcess);
+                    // Reached after "q" or a failed reply write. This path closes the socket and
+                    // channels but does not remove the client from the listener list.
                     if (!connection_closed)
                     {
                         lock (networkStream)
@@ -523,7 +524,7 @@ namespace Tcp_server_queue
                             {
                                 rx_terminate = true;
                                 // A failed write stops the receive thread before cleanup.
-                                if (rxThread.IsAlive)
+                                if (rxThread != null && rxThread.IsAlive)
                                 {
                                     rxThread.Abort();
                                 }

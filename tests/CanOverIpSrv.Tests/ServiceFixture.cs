@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using TCP_server_service;
 using Tcp_server_queue;
 using Xunit;
 
@@ -33,6 +36,51 @@ namespace CanOverIpSrv.Tests
     [CollectionDefinition("service")]
     public class ServiceCollection : ICollectionFixture<ServiceFixture>
     {
+    }
+
+    /// <summary>
+    /// The service as its users start it: mono-service runs the exe in a process of its own, with
+    /// a registry (MONO_REGISTRY_PATH) that gives it the ListenPort.
+    /// </summary>
+    public sealed class MonoService : IDisposable
+    {
+        private readonly string registry = Path.Combine(Path.GetTempPath(), "canoveripsrv-" + Guid.NewGuid());
+        private readonly int port;
+
+        public MonoService(int port)
+        {
+            this.port = port;
+            string parameters = Path.Combine(registry, "LocalMachine/system/currentcontrolset/services/canoveripsrv/parameters");
+            Directory.CreateDirectory(parameters);
+            File.WriteAllText(Path.Combine(parameters, "values.xml"), "<values><value name=\"ListenPort\" type=\"int\">" + port + "</value></values>");
+            var host = new ProcessStartInfo("mono-service", "-l:" + Path.Combine(registry, "lock") + " " + typeof(TCPServer).Assembly.Location) { UseShellExecute = false };
+            host.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
+            Process.Start(host).WaitForExit();
+        }
+
+        /// <summary>Sends SIGTERM and tells whether the port is closed within 5 s.</summary>
+        public bool Stop()
+        {
+            Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(registry, "lock")).Trim()).WaitForExit();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", port).Close();
+                    Thread.Sleep(50);
+                }
+                catch (SocketException)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(registry, true);
+        }
     }
 
     /// <summary>A TCP client of the service, as its users have it.</summary>
@@ -97,6 +145,18 @@ namespace CanOverIpSrv.Tests
             byte[] line = Encoding.ASCII.GetBytes(command + "\r");
             tcp.GetStream().Write(line, 0, line.Length);
             return until == null ? "" : Read(until);
+        }
+
+        /// <summary>
+        /// Sends the commands, closes at once with a reset, leaving their replies unread, and
+        /// gives the service 200 ms to handle that.
+        /// </summary>
+        public void Reset(string commands)
+        {
+            tcp.Client.LingerState = new LingerOption(true, 0);
+            Send(commands, null);
+            Dispose();
+            Thread.Sleep(200);
         }
 
         /// <summary>Closes the connection and waits until the service has cleaned up after it.</summary>

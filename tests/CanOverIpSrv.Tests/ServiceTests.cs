@@ -1,9 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Net.Sockets;
-using System.Threading;
-using TCP_server_service;
 using Xunit;
 
 namespace CanOverIpSrv.Tests
@@ -14,36 +8,14 @@ namespace CanOverIpSrv.Tests
         [Fact]
         public void StartsUnderTheServiceHostAndStopsOnTerm()
         {
-            const int port = 2297;
-            string registry = Path.Combine(Path.GetTempPath(), "canoveripsrv-" + Guid.NewGuid());
-            string parameters = Path.Combine(registry, "LocalMachine/system/currentcontrolset/services/canoveripsrv/parameters");
-            Directory.CreateDirectory(parameters);
-            File.WriteAllText(Path.Combine(parameters, "values.xml"), "<values><value name=\"ListenPort\" type=\"int\">" + port + "</value></values>");
-            string lockFile = Path.Combine(registry, "lock");
-            var host = new ProcessStartInfo("mono-service", "-l:" + lockFile + " " + typeof(TCPServer).Assembly.Location) { UseShellExecute = false };
-            host.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
-            Process.Start(host).WaitForExit();
-
-            using (var client = new Client(port))
+            using (var service = new MonoService(2297))
             {
-                Assert.Equal("L,0,Interface Ixxat\r", client.Send("i"));
-            }
-            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
-            bool closed = false;
-            for (int i = 0; i < 100 && !closed; i++)
-            {
-                try
+                using (var client = new Client(2297))
                 {
-                    new TcpClient("127.0.0.1", port).Close();
-                    Thread.Sleep(50);
+                    Assert.Equal("L,0,Interface Ixxat\r", client.Send("i"));
                 }
-                catch (SocketException)
-                {
-                    closed = true;
-                }
+                Assert.True(service.Stop());
             }
-            Assert.True(closed);
-            Directory.Delete(registry, true);
         }
 
         [Fact]
@@ -116,6 +88,36 @@ namespace CanOverIpSrv.Tests
                 leaving.Read();
                 Assert.True(leaving.Closed);
                 Assert.Equal("L,0,Interface Ixxat\r", staying.Send("i"));
+            }
+        }
+
+        [Fact]
+        public void AClientResetWithRepliesDueEndsOnlyItsConnection()
+        {
+            const int port = 2298;
+            using (var service = new MonoService(port))
+            using (var staying = new Client(port))
+            {
+                staying.Send("i");
+                using (var leaving = new Client(port))
+                {
+                    leaving.Send("i");
+                    leaving.Reset("s,0\rs,0\rs,0");
+                }
+                Assert.Equal("L,0,Interface Ixxat\r", staying.Send("i"));
+                using (var leaving = new Client(port))
+                {
+                    leaving.Send("i");
+                    leaving.Send("a,0,1");
+                    staying.Read("\r");
+                    leaving.Reset("s,0\rs,0\rs,0");
+                }
+                Assert.Equal("Z,0,1,007d,0,0,0\r", staying.Send("s,0"));
+                using (var newcomer = new Client(port))
+                {
+                    Assert.Equal("L,0,Interface Ixxat\r", newcomer.Send("i"));
+                }
+                service.Stop();
             }
         }
 
