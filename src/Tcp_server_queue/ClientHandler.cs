@@ -153,7 +153,6 @@ namespace Tcp_server_queue
             int EndPos;
             int nClients;
             int i;
-            int threadNumber;
             bool connection_closed = false;
             {
                 try
@@ -279,10 +278,6 @@ namespace Tcp_server_queue
                             found_client = clientsList.Find(delegate(ClientHandler client_find) { return client_find.Number_of_Client == Number_of_Client; });
                             clientsList.Remove(found_client);
                         }
-                        threadNumber = Number_of_Client - 1;
-                        // The listener's client counter is set to this client's number minus one,
-                        // not decremented.
-                        Interlocked.Exchange(ref SynchronousSocketListener.ClientNbr, threadNumber);
                         nClients = clientsList.Count;
                         // Only the last client resets the adapter. It disposes both channels,
                         // returns the bit rate to 125 and disposes the controller, so the next
@@ -356,8 +351,6 @@ namespace Tcp_server_queue
                         found_client = clientsList.Find(delegate(ClientHandler client_find) { return client_find.Number_of_Client == Number_of_Client; });
                         clientsList.Remove(found_client);
                     }
-                    threadNumber = Number_of_Client - 1;
-                    Interlocked.Exchange(ref SynchronousSocketListener.ClientNbr, threadNumber);
                     nClients = clientsList.Count;
                     if (nClients == 0)
                     {
@@ -548,8 +541,6 @@ namespace Tcp_server_queue
                                     found_client = clientsList.Find(delegate(ClientHandler client_find) { return client_find.Number_of_Client == Number_of_Client; });
                                     clientsList.Remove(found_client);
                                 }
-                                threadNumber = Number_of_Client - 1;
-                                Interlocked.Exchange(ref SynchronousSocketListener.ClientNbr, threadNumber);
                                 nClients = clientsList.Count;
                                 if (nClients == 0)
                                 {

@@ -92,6 +92,37 @@ namespace CanOverIpSrv.Tests
         }
 
         [Fact]
+        public void ClientsKeepNumbersOfTheirOwnWhenOthersLeave()
+        {
+            var first = new Client();
+            var second = new Client();
+            using (var third = new Client())
+            {
+                first.Send("i");
+                second.Send("i");
+                third.Send("i");
+                Quit(first);
+                using (var fourth = new Client())
+                using (var fifth = new Client())
+                {
+                    fourth.Send("i");
+                    fifth.Send("i");
+                    Quit(second);
+                    Assert.Equal("Z,0,1,007d,0,0,0\r", fifth.Send("a,0,1"));
+                    Quit(third);
+                    Quit(fourth);
+                    Assert.Equal("Z,0,1,007d,0,0,0\r", fifth.Send("s,0"));
+                }
+            }
+        }
+
+        private static void Quit(Client client)
+        {
+            client.Send("q", null);
+            client.Dispose();
+        }
+
+        [Fact]
         public void AClientResetWithRepliesDueEndsOnlyItsConnection()
         {
             const int port = 2298;
