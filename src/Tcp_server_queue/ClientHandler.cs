@@ -2006,12 +2006,11 @@ namespace Tcp_server_queue
                     message_count = 0;
                     message_count = tableMessages.table_Client_Messages.Count;
                     int i;
-                    // Every pass reads the same tableMessages.Messages entry, so the verdict comes
-                    // from that one stored filter. The loop stops at the first pass that reports a
-                    // match.
-                    for (i = 0; i <= message_count; i++)
+                    // Each pass reads one of this client's stored filters. The loop stops at the
+                    // first filter that reports a match.
+                    for (i = 0; i < message_count; i++)
                     {
-                        messages_current_01 = tableMessages.Messages;
+                        messages_current_01 = tableMessages.table_Client_Messages[i];
                         temp_mask_id = messages_current_01.mask_id;
                         temp_code_id = messages_current_01.msg_id;
                         temp_id_queue = t_queueCanMessageSave.Identifier;

@@ -77,6 +77,21 @@ namespace CanOverIpSrv.Tests
         }
 
         [Fact]
+        public void AFilterWithSeveralPairsPassesTheFramesOfEachPair()
+        {
+            using (Client sender = Client.Enabled())
+            using (var receiver = new Client())
+            {
+                receiver.Send("i");
+                Assert.Equal("O,0\r", receiver.Send("f,0,100,700,200,700"));
+                sender.Send("t,0,123,01", null);
+                sender.Send("t,0,234,02", null);
+                sender.Send("t,0,345,03", null);
+                Assert.Equal("M,00,0123,01\rM,00,0234,02\r", receiver.Read(null, 300));
+            }
+        }
+
+        [Fact]
         public void QuitClosesOnlyThatConnection()
         {
             using (var staying = new Client())
