@@ -2049,8 +2049,6 @@ namespace Tcp_server_queue
                         }
                     }
                 }
-                // Tx_notification is cleared after every received frame is handled.
-                t_canDriverIxxat.Tx_notification = false;
                 message_count = 0;
             }
         }
