@@ -40,20 +40,23 @@ namespace CanOverIpSrv.Tests
 
     /// <summary>
     /// The service as its users start it: mono-service runs the exe in a process of its own, with
-    /// a registry (MONO_REGISTRY_PATH) that gives it the ListenPort.
+    /// a registry (MONO_REGISTRY_PATH) that gives it the ListenPort. Dispose stops it if it still
+    /// runs (mono-service removes its lock file on exit).
     /// </summary>
     public sealed class MonoService : IDisposable
     {
         private readonly string registry = Path.Combine(Path.GetTempPath(), "canoveripsrv-" + Guid.NewGuid());
+        private readonly string lockFile;
         private readonly int port;
 
         public MonoService(int port)
         {
             this.port = port;
+            lockFile = Path.Combine(registry, "lock");
             string parameters = Path.Combine(registry, "LocalMachine/system/currentcontrolset/services/canoveripsrv/parameters");
             Directory.CreateDirectory(parameters);
             File.WriteAllText(Path.Combine(parameters, "values.xml"), "<values><value name=\"ListenPort\" type=\"int\">" + port + "</value></values>");
-            var host = new ProcessStartInfo("mono-service", "-l:" + Path.Combine(registry, "lock") + " " + typeof(TCPServer).Assembly.Location) { UseShellExecute = false };
+            var host = new ProcessStartInfo("mono-service", "-l:" + lockFile + " " + typeof(TCPServer).Assembly.Location) { UseShellExecute = false };
             host.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             Process.Start(host).WaitForExit();
         }
@@ -61,7 +64,7 @@ namespace CanOverIpSrv.Tests
         /// <summary>Sends SIGTERM and tells whether the port is closed within 5 s.</summary>
         public bool Stop()
         {
-            Process.Start("kill", "-TERM " + File.ReadAllText(Path.Combine(registry, "lock")).Trim()).WaitForExit();
+            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             for (int i = 0; i < 100; i++)
             {
                 try
@@ -79,6 +82,8 @@ namespace CanOverIpSrv.Tests
 
         public void Dispose()
         {
+            if (File.Exists(lockFile))
+                Stop();
             Directory.Delete(registry, true);
         }
     }

@@ -141,7 +141,7 @@ namespace CanOverIpSrv.Tests
         public void AClientResetWithRepliesDueEndsOnlyItsConnection()
         {
             const int port = 2298;
-            using (var service = new MonoService(port))
+            using (new MonoService(port))
             using (var staying = new Client(port))
             {
                 staying.Send("i");
@@ -163,7 +163,6 @@ namespace CanOverIpSrv.Tests
                 {
                     Assert.Equal("L,0,Interface Ixxat\r", newcomer.Send("i"));
                 }
-                service.Stop();
             }
         }
 
