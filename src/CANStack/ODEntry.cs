@@ -32,10 +32,9 @@ namespace CANStack
         public const int OBJECT_TYPE_RECORD = 9;
 
         /// <summary>
-        /// Stored as short, so indexes above 0x7FFF passed through the int constructor wrap to
-        /// negative values.
+        /// Stored unsigned, so indexes from 0x8000 up, as device profiles use, stay positive.
         /// </summary>
-        protected short index = 0;
+        protected ushort index = 0;
         protected short sub_index = 0;
         protected string ID = "";
         protected string name = ""; 
@@ -62,7 +61,7 @@ namespace CANStack
         public ODEntry(int index)
         {
             // The cast keeps only the low 16 bits of the argument.
-            this.index = (short)index;
+            this.index = (ushort)index;
             accessType = ACCES_TYPE_RW;
             dataType = DATA_TYPE_U16;
             // Size stays zero unless set elsewhere; size() reports this field unchanged.
@@ -92,8 +91,7 @@ namespace CANStack
             accessType = o.accessType;
             objectType = o.objectType;
             defaultValue = o.defaultValue;
-            // The value starts as the default string, so getBytes can parse it while ToString's
-            // numeric casts would fail on it.
+            // The value starts as the default string, which getBytes and ToString both read.
             value = defaultValue;
         }
 
@@ -125,7 +123,7 @@ namespace CANStack
 
         public void setIndex(short index_temp)
         {
-            index = index_temp;
+            index = (ushort)index_temp;
         }
 
         public void setSubIndex(short sub_index_temp)
@@ -185,8 +183,8 @@ namespace CANStack
 
         public void setAccessType(String accessType_temp)
         {
-            // Leading '=' characters are removed so raw "=ro" style text is accepted; "wo" and
-            // "rwr" are not recognised and leave the access type unchanged.
+            // Leading '=' characters are removed so raw "=ro" style text is accepted; other text
+            // leaves the access type unchanged.
             String accesType_trim = accessType_temp.TrimStart(new Char[] {'='});
 
             if (accesType_trim == "rw")
@@ -204,6 +202,14 @@ namespace CANStack
             else if (accesType_trim == "rww")
             {
                 accessType = ACCES_TYPE_RWW;
+            }
+            else if (accesType_trim == "rwr")
+            {
+                accessType = ACCES_TYPE_RWR;
+            }
+            else if (accesType_trim == "wo")
+            {
+                accessType = ACCES_TYPE_WO;
             }
         }
 
@@ -289,8 +295,8 @@ namespace CANStack
         }
 
         /// <summary>
-        /// The cast must match the boxed type exactly; a value boxed as a different type, such as
-        /// the default string for a numeric type, throws InvalidCastException.
+        /// Numbers are read through getBytes, so the default hex text and a number stored by
+        /// setStringValue give the same text.
         /// </summary>
         public override String ToString()
         {
@@ -298,25 +304,25 @@ namespace CANStack
             {
 
                 case DATA_TYPE_S08:
-                    return ((sbyte)value).ToString();
+                    return ((sbyte)getBytes()[0]).ToString();
 
                 case DATA_TYPE_U08:
-                    return ((byte)value).ToString();
+                    return getBytes()[0].ToString();
 
                 case DATA_TYPE_S16:
-                    return ((short)value).ToString();
+                    return BitConverter.ToInt16(getBytes(), 0).ToString();
 
                 case DATA_TYPE_U16:
-                    return ((UInt16)value).ToString();
+                    return BitConverter.ToUInt16(getBytes(), 0).ToString();
 
                 case DATA_TYPE_S32:
-                    return ((int)value).ToString();
+                    return BitConverter.ToInt32(getBytes(), 0).ToString();
 
                 case DATA_TYPE_U32:
-                    return ((UInt32)value).ToString();
+                    return BitConverter.ToUInt32(getBytes(), 0).ToString();
 
                 case DATA_TYPE_F32:
-                    return ((float)value).ToString();
+                    return BitConverter.ToSingle(getBytes(), 0).ToString();
 
                 case DATA_TYPE_CHR:
                     return ((string)value).ToString();
@@ -330,7 +336,7 @@ namespace CANStack
 
         /// <summary>
         /// Expects the value as a hex string, e.g. "1F" for U16 gives bytes 1F 00 in the machine's
-        /// byte order. Returns null for unknown types.
+        /// byte order, or as the number setStringValue stores. Returns null for unknown types.
         /// </summary>
         public byte[] getBytes()
         {
@@ -340,39 +346,39 @@ namespace CANStack
             {
 
                 case DATA_TYPE_S08:
-                    sbyte b = sbyte.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
-                    by = BitConverter.GetBytes((Int16)b);
+                    sbyte b = value is String ? sbyte.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (sbyte)value;
+                    by = new byte[] { (byte)b };
                     break;
 
                 case DATA_TYPE_U08:
-                    byte bb = byte.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
-                    by = BitConverter.GetBytes((Int16)bb);
+                    byte bb = value is String ? byte.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (byte)value;
+                    by = new byte[] { bb };
                     break;
 
                 case DATA_TYPE_S16:
-                    Int16 i = Int16.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
+                    Int16 i = value is String ? Int16.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (Int16)value;
                     by = BitConverter.GetBytes(i);
                     break;
 
                 case DATA_TYPE_U16:
-                    UInt16 ui16 = UInt16.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
+                    UInt16 ui16 = value is String ? UInt16.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (UInt16)value;
                     by = BitConverter.GetBytes(ui16);
                     break;
 
                 case DATA_TYPE_S32:
-                    int ii = Int32.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
+                    int ii = value is String ? Int32.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (int)value;
                     by = BitConverter.GetBytes(ii);
                     break;
 
                 case DATA_TYPE_U32:
-                    UInt32 ui32 = UInt32.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
+                    UInt32 ui32 = value is String ? UInt32.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (UInt32)value;
                     by = BitConverter.GetBytes(ui32);
                     break;
 
                 case DATA_TYPE_F32:
-                    // The hex-specifier style is not accepted for floating-point parsing and
-                    // throws ArgumentException.
-                    float f32 = float.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier);
+                    // Hex text is read as an integer and sent as that float value, as
+                    // CanOverIp.getBytes does.
+                    float f32 = value is String ? Int32.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (float)value;
                     by = BitConverter.GetBytes((float)f32);
                     break;
 
@@ -389,8 +395,8 @@ namespace CANStack
         }
 
         /// <summary>
-        /// Parses decimal text in the current culture and stores a typed value; unknown types leave
-        /// the value unchanged, and bad text throws.
+        /// Parses decimal text and stores a typed value; unknown types leave the value unchanged,
+        /// and bad text throws.
         /// </summary>
         public void setStringValue(String val) 
         {
@@ -421,10 +427,10 @@ namespace CANStack
                     break;
 
                 case DATA_TYPE_F32:
-                    // Dots become commas so the text parses under a comma-decimal culture; under a
-                    // dot-decimal culture this changes the result.
-                    val = val.Replace('.', ',');
-                    value = float.Parse(val);
+                    // Commas become dots and the text is read in the invariant culture, so "1,5"
+                    // and "1.5" both give 1.5 whatever the machine's culture.
+                    val = val.Replace(',', '.');
+                    value = float.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
                     break;
 
                 case DATA_TYPE_CHR:

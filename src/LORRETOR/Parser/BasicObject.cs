@@ -121,14 +121,13 @@ namespace LORRETOR.Parser {
             }
          //#endregion
             setElementNumber(num);
-            // This runs before setDefaultValue, so for "chr" it sees the default from the field
-            // initializer rather than "def", and dataSize comes out 0.
+            // The default is set first, so for "chr" the data size is the length of "def".
+            setDefaultValue(def);
             setAttributeDataType(typ);
             // The stored CANopen type is the decimal text of the code, for example "u16" gives "6"
             // and an unknown type gives "0".
             setCANOpenType((getAttributeCANOpenType(typ)).ToString());
             setAccessType(accessType);
-            setDefaultValue(def);
             setName(val);
             setDescription(dsc);
             setBlock(block);
