@@ -517,7 +517,7 @@ namespace CANStack
                 txChannel.data[4] = (byte)(datasize & 0xFF);
                 txChannel.data[5] = (byte)((datasize & 0xFF00) >> 8);
                 txChannel.data[6] = (byte)((datasize & 0xFF0000) >> 16);
-                txChannel.data[7] = (byte)((datasize & 0xFF000000) >> 32);
+                txChannel.data[7] = (byte)((datasize & 0xFF000000) >> 24);
 
                 totalDataSize = datasize;
 
@@ -778,7 +778,7 @@ namespace CANStack
         }
 
         //+++++++ Additiona methods +++++++++++++++++++++
-        public bool SdoInitateDownload(int idx, int sI, int len, byte data, SDO_IDP_RQ req)
+        public bool SdoInitateDownload(int idx, int sI, int len, byte data, ref SDO_IDP_RQ req)
         {
             /*обнуляем все поля структуры*/
             req.x = 0;
@@ -811,7 +811,7 @@ namespace CANStack
         }
 
         /******************************************/
-        public bool SdoInitiateDownloadRsp(int idx, int sI, SDO_IDP_RSP rsp)
+        public bool SdoInitiateDownloadRsp(ref int idx, ref int sI, SDO_IDP_RSP rsp)
         {
             /*получаем из структуры ответа все недостающие после запроса
             данные необходимые для котроля ответа и возвращаем их в функцию
@@ -888,9 +888,11 @@ namespace CANStack
                     if (SDO_rxThread != null)
                     {
                         threadStatus = (SDOhandler.ThreadState)SDO_rxThread.ThreadState;
+                        // A receive thread that has ended is started again below.
                         if (threadStatus == SDOhandler.ThreadState.Stopped)
                         {
                             SDO_rx_terminate = false;
+                            SDO_rxThread = null;
                         }
                     }
 
@@ -940,8 +942,12 @@ namespace CANStack
                                 nodeid = short.Parse(number_ID.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
                                 if (!initSDOChannels || number_ID_prev != number_ID)
                                 {
-                                    channelList.Clear();
-                                    Init_SDOhandler(CanDriverIxxat, nodeid);
+                                    // The receive thread walks the same list under this lock.
+                                    lock (channelList)
+                                    {
+                                        channelList.Clear();
+                                        Init_SDOhandler(CanDriverIxxat, nodeid);
+                                    }
                                 }
                                 
                                 timeout_rising = data_to_parser[7];
@@ -962,6 +968,7 @@ namespace CANStack
                                 sdo_timeout = false;
                                 if (nodeid < 0 || nodeid >= Client_mux.Length)
                                 {
+                                    sdo_handling_error = true;
                                     res = SDO_GENERAL_ERROR;
                                     break;
                                 }
@@ -991,7 +998,8 @@ namespace CANStack
                                         cobdataByte = new byte[cobDataLength];
                                         for (int i = 0; i < cobdataByte.Length; ++i)
                                         {
-                                            string byteValue = datatosend.Substring((i * 2), 2);
+                                            // With an odd number of digits, the last one is a byte of its own.
+                                            string byteValue = datatosend.Substring((i * 2), Math.Min(2, datatosend.Length - i * 2));
                                             cobdataByte[i] = byte.Parse(byteValue,
                                                     System.Globalization.NumberStyles.HexNumber);
                                         }
@@ -1066,8 +1074,12 @@ namespace CANStack
                                 nodeid = short.Parse(number_ID.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
                                 if (!initSDOChannels || number_ID_prev != number_ID)
                                 {
-                                    channelList.Clear();
-                                    Init_SDOhandler(CanDriverIxxat, nodeid);
+                                    // The receive thread walks the same list under this lock.
+                                    lock (channelList)
+                                    {
+                                        channelList.Clear();
+                                        Init_SDOhandler(CanDriverIxxat, nodeid);
+                                    }
                                 }
                                 cobId = number_interface;
                                 index = data_to_parser[4];
@@ -1093,6 +1105,7 @@ namespace CANStack
 
                                 if (nodeid < 0 || nodeid >= Client_mux.Length)
                                 {
+                                    sdo_handling_error = true;
                                     res = SDO_GENERAL_ERROR;
                                     break;
                                 }
@@ -1143,7 +1156,12 @@ namespace CANStack
                                 catch
                                 {
                                     res = SDO_TIMEOUT;
-
+                                    // The progress timer of the status index stops with the failed upload.
+                                    if (aTimer != null)
+                                    {
+                                        aTimer.Dispose();
+                                        aTimer = null;
+                                    }
                                 }
                                 finally
                                 {
@@ -1250,6 +1268,7 @@ namespace CANStack
                                     }
                                     if (!SDO_canMessage.RemoteTransmissionRequest)
                                     {
+                                        lock (channelList)
                                         foreach (CANchannel ch in channelList)
                                         {
                                             if (ch.COBID == SDO_canMessage.Identifier)

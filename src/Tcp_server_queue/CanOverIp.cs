@@ -1325,9 +1325,11 @@ namespace Tcp_server_queue
 
 
                 response.Append("\r");
-                // Only the handling-error flag is cleared here. The download, abort and timeout
-                // flags are left for the SDO handler to reset.
+                // The error is reported, so it no longer holds back the next command or its reply.
+                // The download, abort and timeout flags are left for the SDO handler to reset.
                 sdoHandlerChannel.sdo_handling_error = false;
+                sdoHandlerChannel.sdo_general_error = false;
+                syntax_error_msg = false;
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace CanOverIpSrv.Tests
@@ -30,6 +31,8 @@ namespace CanOverIpSrv.Tests
             {
                 Assert.Equal("CO,0,C,5\r", client.Send("co,0,d,5,2000,01,1234,7d0"));
                 Assert.Equal(SdoNode.Hex("1234"), node.Value(0x2000, 1));
+                Assert.Equal("CO,0,C,5\r", client.Send("co,0,d,5,2001,00,5,7d0"));
+                Assert.Equal(new byte[] { 5 }, node.Value(0x2001, 0));
             }
         }
 
@@ -68,6 +71,36 @@ namespace CanOverIpSrv.Tests
             {
                 Assert.Equal("CO,0,A,5,R,6020000\r", client.Send("co,0,u,5,3000,00,7d0"));
                 Assert.Equal("CO,0,A,6,L,5040000\r", client.Send("co,0,u,6,1000,00,1f4"));
+            }
+        }
+
+        [Fact]
+        public void ReceivesAgainAfterAStrayFrameDuringATransfer()
+        {
+            using (Client client = Client.Enabled())
+            using (Client other = Client.Enabled())
+            using (var node = new SdoNode())
+            {
+                node.Od[(0x1000, 0)] = SdoNode.Hex("92010200");
+                client.Send("co,0,u,6,1000,00,3e8", null);
+                Thread.Sleep(300);
+                other.Send("t,0,606,00", null);
+                Assert.Equal("CO,0,A,6,L,5040000\r", client.Read("\r"));
+                Assert.Equal("CO,00,P,5,92010200\r", client.Send("co,0,u,5,1000,00,7d0"));
+            }
+        }
+
+        [Fact]
+        public void AnSdoCommandRefusedDoesNotHoldBackTheNext()
+        {
+            using (Client client = Client.Enabled())
+            {
+                Assert.Equal("CO,0,E,SDO_Command_not_valid\r", client.Send("co,0,u,5"));
+                Assert.Equal("O,0\r", client.Send("v,0,1"));
+                Assert.Equal("\rN,00,0185,01\r", client.Send("t,0,185,01", "01\r"));
+                Assert.Equal("Z,0,1,007d,0,0,0\rO,0\r", client.Send("v,0,0", "O,0\r"));
+                Assert.Equal("CO,0,E,SDO_Command_not_valid\r", client.Send("co,0,u,80,1000,00,7d0"));
+                Assert.Equal("E,0,Syntax error: command not valid.\r", client.Send("a,0,2"));
             }
         }
     }
