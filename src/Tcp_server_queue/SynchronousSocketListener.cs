@@ -542,10 +542,10 @@ namespace Tcp_server_queue
                 int client_len = client_connected.Count;
                 for (int count_client = 0; count_client < client_len; count_client++)
                 {
-                    // Matches clients whose number is not ClientNbr-1; a match is closed each pass
-                    // but stays in client_connected, so Find may return the same client again.
+                    // Matches a client not closed yet; a match is closed and marked each pass, so
+                    // every client is closed once.
                     var client_close = client_connected.Find(delegate (ClientHandler client_find)
-                                                             { return client_find.Number_of_Client != ClientNbr -1; });
+                                                             { return client_find.ContinueProcess; });
                     if (client_close != null)
                     {
                         client_close.ClientSocket.Close();
@@ -555,7 +555,7 @@ namespace Tcp_server_queue
                         if (client_close.sdoHandlerChannel.mCanChn_SDO_thread != null)
                         {
                             client_close.sdoHandlerChannel.mCanChn_SDO_thread.Dispose();
-                            client_close.sdoHandlerChannel = null;
+                            client_close.sdoHandlerChannel.mCanChn_SDO_thread = null;
                         }
 
                         if (client_close.mCanChn_thread != null)

@@ -14,7 +14,16 @@ namespace CanOverIpSrv.Tests
                 {
                     Assert.Equal("L,0,Interface Ixxat\r", client.Send("i"));
                 }
+                var connected = new[] { new Client(2297), new Client(2297), new Client(2297) };
+                foreach (Client client in connected)
+                    client.Send("i");
                 Assert.True(service.Stop());
+                foreach (Client client in connected)
+                {
+                    client.Read();
+                    Assert.True(client.Closed);
+                    client.Dispose();
+                }
             }
         }
 
