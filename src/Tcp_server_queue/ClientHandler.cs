@@ -231,6 +231,7 @@ namespace Tcp_server_queue
                             txChannel.Dispose();
                             mRxEvent.Close();
                             rx_terminate = true;
+                            mCanChn_thread.Dispose();
                             mCanChn_thread = null;
                         }
                         if (sdoHandlerChannel.SDO_rxChannel != null)
@@ -240,6 +241,10 @@ namespace Tcp_server_queue
                             sdoHandlerChannel.mRxSDOEvent.Close();
                             sdoHandlerChannel.SDO_rx_terminate = true;
                             sdoHandlerChannel.initSDOChannels = false;
+                            if (sdoHandlerChannel.mCanChn_SDO_thread != null)
+                            {
+                                sdoHandlerChannel.mCanChn_SDO_thread.Dispose();
+                            }
                             sdoHandlerChannel.mCanChn_SDO_thread = null;
                             sdoHandlerChannel.sdo_upload = false;
                             sdoHandlerChannel.sdo_download = false;
@@ -273,25 +278,26 @@ namespace Tcp_server_queue
                         // Each pass removes the entry with this client's number, so duplicate
                         // entries are removed too. When none is left, Remove gets null and does
                         // nothing.
+                        lock (clientsList)
                         for (i = 0; i < nClients; i++)
                         {
                             found_client = clientsList.Find(delegate(ClientHandler client_find) { return client_find.Number_of_Client == Number_of_Client; });
                             clientsList.Remove(found_client);
                         }
                         nClients = clientsList.Count;
-                        // Only the last client resets the adapter. It disposes both channels,
-                        // returns the bit rate to 125 and disposes the controller, so the next
-                        // client starts from that state.
+                        // Both channels are this client's own and go with it. Only the last client
+                        // resets the adapter: it returns the bit rate to 125 and disposes the
+                        // controller, so the next client starts from that state.
+                        if (mCanChn_thread != null)
+                        {
+                            mCanChn_thread.Dispose();
+                        }
+                        if (sdoHandlerChannel.mCanChn_SDO_thread != null)
+                        {
+                            sdoHandlerChannel.mCanChn_SDO_thread.Dispose();
+                        }
                         if (nClients == 0)
                         {
-                            if (mCanChn_thread != null)
-                            {
-                                mCanChn_thread.Dispose();
-                            }
-                            if (sdoHandlerChannel.mCanChn_SDO_thread != null)
-                            {
-                                sdoHandlerChannel.mCanChn_SDO_thread.Dispose();
-                            }
                             canDriverIxxat.set_bitRate(125);
                             canDriverIxxat.dispose_can_controller();
                             canDriverIxxat.Enable_interface = false;
@@ -314,6 +320,7 @@ namespace Tcp_server_queue
                         txChannel.Dispose();
                         mRxEvent.Close();
                         rx_terminate = true;
+                        mCanChn_thread.Dispose();
                         mCanChn_thread = null;
                     }
                     if (sdoHandlerChannel.SDO_rxChannel != null)
@@ -323,6 +330,10 @@ namespace Tcp_server_queue
                         sdoHandlerChannel.mRxSDOEvent.Close();
                         sdoHandlerChannel.SDO_rx_terminate = true;
                         sdoHandlerChannel.initSDOChannels = false;
+                        if (sdoHandlerChannel.mCanChn_SDO_thread != null)
+                        {
+                            sdoHandlerChannel.mCanChn_SDO_thread.Dispose();
+                        }
                         sdoHandlerChannel.mCanChn_SDO_thread = null;
                         sdoHandlerChannel.sdo_upload = false;
                         sdoHandlerChannel.sdo_download = false;
@@ -346,6 +357,7 @@ namespace Tcp_server_queue
                     }
                     clientsList = SynchronousSocketListener.getInstanceList();
                     nClients = clientsList.Count;
+                    lock (clientsList)
                     for (i = 0; i < nClients; i++)
                     {
                         found_client = clientsList.Find(delegate(ClientHandler client_find) { return client_find.Number_of_Client == Number_of_Client; });
@@ -479,10 +491,11 @@ namespace Tcp_server_queue
                         {
                             clientsList = SynchronousSocketListener.getInstanceList();
                             // Interface status changes are sent to every connected client, each
-                            // write under that client's own stream lock. Other replies go only to
-                            // this client.
+                            // write under that client's own stream lock, while the list is locked
+                            // against clients coming and going. Other replies go only to this client.
                             if (canOverIp.interface_change_status)
                             {
+                                lock (clientsList)
                                 foreach (ClientHandler cli in clientsList)
                                 {
                                     lock (cli.networkStream)
@@ -536,6 +549,7 @@ namespace Tcp_server_queue
                                 }
                                 clientsList = SynchronousSocketListener.getInstanceList();
                                 nClients = clientsList.Count;
+                                lock (clientsList)
                                 for (int i = 0; i < nClients; i++)
                                 {
                                     found_client = clientsList.Find(delegate(ClientHandler client_find) { return client_find.Number_of_Client == Number_of_Client; });

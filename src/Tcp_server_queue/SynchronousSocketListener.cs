@@ -200,10 +200,12 @@ namespace Tcp_server_queue
 
                             clientHandler = new ClientHandler(handler, ClientNbr, canDriverIxxat, ixxatInterface, mux);
                             // The handler is initialised before it is added to client_connected,
-                            // so broadcast loops never see it half set up.
+                            // so broadcast loops never see it half set up; they walk the list
+                            // under its lock.
                             clientHandler.Init_ClientHandler();
 
-                            client_connected.Add(clientHandler);
+                            lock (client_connected)
+                                client_connected.Add(clientHandler);
 
                             // Marks that the adapter has been used, so
                             // close_can_driver_ixxat_connection may dispose it once no clients are
@@ -319,6 +321,7 @@ namespace Tcp_server_queue
             int local_rtr = 0;
             local_rtr = client_RTR_note_send();
 
+            lock (client_connected)
             foreach (ClientHandler clientList in client_connected)
             {
                 if (clientList.canOverIp.enable_tx_notification == 1 && local_rtr != 0)
@@ -653,6 +656,7 @@ namespace Tcp_server_queue
         {
             int local_rtr = 0;
 
+            lock (client_connected)
             foreach(var client in client_connected)
             {
                 int c_e_rtr = client.canOverIp.enable_RTR_notification;
