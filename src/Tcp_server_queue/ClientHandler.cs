@@ -1133,6 +1133,12 @@ namespace Tcp_server_queue
                                                         canOverIp.error_code = 49;
                                                     }
                                                     j += 2;
+                                                    // From the first pair that fails (code 49), no
+                                                    // pair of this command is installed.
+                                                    if (canOverIp.error_code == 49)
+                                                    {
+                                                        continue;
+                                                    }
                                                     // An id and mask of 0,0 first removes all of this
                                                     // client's existing receive filters, then it is
                                                     // added as the accept-all filter.
@@ -1156,8 +1162,7 @@ namespace Tcp_server_queue
                                                     tableMessages.Messages.tx_notification = 0;
                                                     tableMessages.Messages.rx_Cob = canOverIp.enable_cob_notification;
                                                     tableMessages.Messages.mask_id = canOverIp.mask[i_ini];
-                                                    // A new entry is added for every pair, including
-                                                    // pairs that failed to parse.
+                                                    // A new entry is added for every valid pair.
                                                     tableMessages.table_Client_Messages.Add(tableMessages.Messages);
                                                 }
                                                 //parameters in range

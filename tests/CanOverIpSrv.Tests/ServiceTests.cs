@@ -97,6 +97,9 @@ namespace CanOverIpSrv.Tests
                 sender.Send("t,0,234,02", null);
                 sender.Send("t,0,345,03", null);
                 Assert.Equal("M,00,0123,01\rM,00,0234,02\r", receiver.Read(null, 300));
+                Assert.Equal("E,0,Syntax error: data not valid.\r", receiver.Send("f,0,180,7f0,zz,0"));
+                sender.Send("t,0,385,04", null);
+                Assert.Equal("", receiver.Read(null, 300));
             }
         }
 
