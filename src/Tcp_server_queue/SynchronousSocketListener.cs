@@ -351,10 +351,9 @@ namespace Tcp_server_queue
                             int m_client_close = client_connected.Count;
                             for (int ct_long = 0; ct_long < m_client_close; ct_long++)
                             {
-                                // The predicate matches clients whose number differs from the
-                                // failing one, so the first of those is closed, not clientList.
+                                // The predicate matches the failing client, which is closed.
                                 var client_close = client_connected.Find(delegate (ClientHandler client_find)
-                                { return client_find.Number_of_Client != clientList.Number_of_Client; });
+                                { return client_find.Number_of_Client == clientList.Number_of_Client; });
                                 if (client_close != null)
                                 {
                                     client_close.ClientSocket.Close();
@@ -711,7 +710,7 @@ namespace Tcp_server_queue
                                         for (var ct_long = 0; ct_long < client_connected.Count; ct_long++)
                                         {
                                             var client_close = client_connected.Find(delegate (ClientHandler client_find)
-                                            { return client_find.Number_of_Client != clientList.Number_of_Client; });
+                                            { return client_find.Number_of_Client == clientList.Number_of_Client; });
                                             if (client_close != null)
                                             {
                                                 client_close.ClientSocket.Close();
