@@ -1079,6 +1079,7 @@ namespace Tcp_server_queue
             {
                 Tx_pending = (canDriverIxxat.mCanCtl.LineStatus.IsTransmitPending);
                 Bus_off = (canDriverIxxat.mCanCtl.LineStatus.IsBusOff);
+                status_line = canDriverIxxat.mCanCtl.LineStatus.ControllerStatus;
                 switch (status_line)
                 {
                     case CanCtrlStatus.TxPending:
