@@ -529,14 +529,14 @@ namespace Tcp_server_queue
             if (mCanCtl != null)
             { 
                 // Errors from stopping or resetting the line are swallowed, so shutdown goes on to
-                // dispose the bus access layer.
+                // dispose the control socket and the bus access layer.
                 try
                 {
                     mCanCtl.StopLine();
                     mCanCtl.ResetLine();
-                    DisposeVciObject(mCanCtl);
                 }
                 catch{}
+                DisposeVciObject(mCanCtl);
             }
 
             if (bal != null)

@@ -1236,8 +1236,8 @@ namespace Tcp_server_queue
                                     canOverIp.flag_RTR = false;
                                     try
                                     {
-                                        // The mutex is released only on the normal path. If
-                                        // parsing throws, it stays held by this thread.
+                                        // The mutex is released on the normal path and in the
+                                        // catch below when parsing throws.
                                         mut.WaitOne();
                                         int threadnumber = System.Threading.Thread.CurrentThread.ManagedThreadId;
                                         int can_id_number = Int32.Parse(words[i + 2], System.Globalization.NumberStyles.HexNumber);
@@ -1288,6 +1288,7 @@ namespace Tcp_server_queue
                                     }
                                     catch
                                     {
+                                        mut.ReleaseMutex();
                                         i = nmb_word;
                                         cond_lec = false;
                                         canOverIp.syntax_error_msg = true;
@@ -1943,8 +1944,10 @@ namespace Tcp_server_queue
                     {
                         if (byte_data.Length > 0)
                         {
-                            networkStream.Write(byte_data, 0, byte_data.Length);       //30/09/2014 timeout when network port are down, otherwise the communication
-                                                                                   // or writing in port is still allow.
+                            lock (networkStream)
+                            {
+                                networkStream.Write(byte_data, 0, byte_data.Length);       //30/09/2014 timeout when network port are down, otherwise the communication
+                            }                                                                                        // or writing in port is still allow.
                         }
                     }
                     catch (Exception exNetWrite)

@@ -125,12 +125,12 @@ namespace Tcp_server_queue
         }
 
         /// <summary>
-        /// Runs on the finalizer thread and touches the static listener, which throws if it was
-        /// never created or already set to null.
+        /// Runs on the finalizer thread and stops the static listener, if it was created.
         /// </summary>
         ~SynchronousSocketListener()
         {
-            listener.Stop();
+            if (listener != null)
+                listener.Stop();
             listener = null;
             EventLog.WriteEntry(NAME_SRV, "Chiudo socket listener");
         }
@@ -920,6 +920,7 @@ namespace Tcp_server_queue
             Timer stateTimer = new Timer(timerDelegate, autoEvent, 500, 250);
 
             autoEvent.WaitOne(5000, false);
+            stateTimer.Dispose();
         }
     }
 

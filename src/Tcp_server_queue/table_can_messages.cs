@@ -6,7 +6,7 @@ namespace Tcp_server_queue
 {
     /// <summary>
     /// Serves as both the collection and its own enumerator, so two enumerations of one instance
-    /// share a single Position.
+    /// share a single Position, which GetEnumerator rewinds.
     /// </summary>
     public class table_can_messages : IEnumerable, IEnumerator
     {
@@ -33,6 +33,8 @@ namespace Tcp_server_queue
 
         public IEnumerator GetEnumerator()
         {
+            // Each enumeration starts again before the first entry.
+            Position = -1;
             return (IEnumerator)this;
         }
 
