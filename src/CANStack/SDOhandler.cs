@@ -207,7 +207,7 @@ namespace CANStack
 
             SDOState = new State();
             rxChannel = OpenChannel(1, (uint)(0x580 + CAN_NODE_ID), 0);
-            txChannel = OpenChannel(2, (uint)(0x600 + CAN_NODE_ID), 0);
+            txChannel = OpenChannel(2, (uint)(CanOverIp.COB_ID_SLAVE + CAN_NODE_ID), 0);
             rxChannel.callback += NotifySDOResponse;
             sdo_timeout_ms = SDO_CLIENT_TIMEOUT;
             wh = new ManualResetEvent(true);
@@ -1012,10 +1012,10 @@ namespace CANStack
                                             datasize_global = (s32) / 255;
                                             RefreshMessageTimerInit(refresh_period);
                                         }
-                                        flag = (byte)0x21;
+                                        flag = SDO_INIT_DOWLOAD_REQUEST;
                                         if (s32 == 2)
                                         {
-                                            flag = (byte)0x2B;
+                                            flag = SDO_EXP_DOWN_16INT;
                                             res = SDODownloadExpedited(entryA, s32, flag, cobdataByte, SDO_txChannel, networkStream);
                                         }
                                         else if (s32 == 1)
@@ -1343,7 +1343,7 @@ namespace CANStack
             }
             cobId_str.Remove(0, 4);
             int SDO_connection_path = int.Parse(cobId_str.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
-            SDO_connection_path -= 1536;
+            SDO_connection_path -= CanOverIp.COB_ID_SLAVE;
             str.Append(SDO_connection_path.ToString("x"));
             str.Append(",");
             int percent = (int)((float)tempcounterSDO * 7 / ((float)datasize));
@@ -1389,7 +1389,7 @@ namespace CANStack
             }
             cobId_str.Remove(0, 4);
             int SDO_connection_path = int.Parse(cobId_str.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
-            SDO_connection_path -= 1536;
+            SDO_connection_path -= CanOverIp.COB_ID_SLAVE;
             str.Append(SDO_connection_path.ToString("x"));
             str.Append(",");
             int percent = (int)(255);

@@ -760,7 +760,7 @@ namespace Tcp_server_queue
                         case "co":                  //Si se recibe co (varios argumentos) -> verifica la co
                             // "co" allows up to nine fields. Only the interface number is checked
                             // here, and the other fields are handled by CanOverIp.
-                            if (words.Length > 9)
+                            if (words.Length > CANOPEN_LENGTH)
                             {
                                 i = nmb_word;
                                 cond_lec = false;
@@ -2424,11 +2424,11 @@ namespace Tcp_server_queue
             temp_string.Append(temp_byte);
             temp_string.Append(",P,");
             int temp_ID_SDO = (int)sdoHandlerChannel.txChannel.COBID;
-            // Identifiers above 1536 (0x600, the client-to-server SDO base) are reduced to the
-            // node number. 0x605 becomes 5.
-            if (temp_ID_SDO > 1536)
+            // Identifiers above COB_ID_SLAVE (0x600, the client-to-server SDO base) are reduced
+            // to the node number. 0x605 becomes 5.
+            if (temp_ID_SDO > CanOverIp.COB_ID_SLAVE)
             {
-                temp_ID_SDO -= 1536;
+                temp_ID_SDO -= CanOverIp.COB_ID_SLAVE;
             }
             temp_string.Append(temp_ID_SDO.ToString("x"));
             temp_string.Append(",");
