@@ -169,7 +169,7 @@ namespace Tcp_server_queue
             Ixxat_description = null;
             response = new StringBuilder();
             enable_interface = false;
-            command = ' '.ToString();
+            command = " ";
             Tx_pending = false;
             Error_warning = false;
             Bus_off = false;
@@ -255,19 +255,7 @@ namespace Tcp_server_queue
                         // covers parsing and sending of the frame.
                         ClockTimer.Start();
 
-                        string[] inverter_command_after = new string[data_to_parser.Length];
-                        inverter_command_after = data_to_parser;
-                       
-                        interface_transmission(inverter_command_after, txChannel, ClientNumber);
-
-                        int CurrentThread = Thread.CurrentThread.ManagedThreadId;
-
-                        
-                        data_to_parser = null;
-                        inverter_command_after = null;
-
-                        
-
+                        interface_transmission(data_to_parser, txChannel, ClientNumber);
 
                         ClockTimer.Stop();
 
@@ -333,8 +321,6 @@ namespace Tcp_server_queue
                 // is then accepted.
                 if (canDriverIxxat.interfaces_Ixxat != null)
                 {
-                    int size_interfaces = canDriverIxxat.interfaces_Ixxat.list_ixxat_interfaces.Count;
-
                     interface_instance = canDriverIxxat.getInstance();
                     canDriverIxxat.number_interface = interface_instance.interface_number;
                 }
@@ -343,7 +329,7 @@ namespace Tcp_server_queue
                     canDriverIxxat.number_interface = 0x00;
                 }
                 // First must be 0 or one as the number of interface number.
-                if (Int16.Parse(data_to_parser[1].ToString()) != canDriverIxxat.number_interface)
+                if (Int16.Parse(data_to_parser[1]) != canDriverIxxat.number_interface)
                 {
                     error_code = 50;
                     syntax_error_msg = true;
@@ -353,7 +339,7 @@ namespace Tcp_server_queue
                     // We must determine that it is enable
                     try
                     {
-                        if (Int16.Parse(data_to_parser[2].ToString())==1)
+                        if (Int16.Parse(data_to_parser[2])==1)
                         {
                             if (canDriverIxxat.Enable_interface)
                             {
@@ -378,7 +364,7 @@ namespace Tcp_server_queue
                                 }
                             }
                         }
-                        else if (Int16.Parse(data_to_parser[2].ToString())==0)
+                        else if (Int16.Parse(data_to_parser[2])==0)
                         {
                             if (canDriverIxxat.Enable_interface)
                             {
@@ -394,7 +380,7 @@ namespace Tcp_server_queue
                                 syntax_error_msg = false;
                             }
                         }
-                        else if (Int16.Parse(data_to_parser[2].ToString())!=0 || Int16.Parse(data_to_parser[2].ToString())!=1)
+                        else if (Int16.Parse(data_to_parser[2])!=0 || Int16.Parse(data_to_parser[2])!=1)
                         {
                             error_code = 48;
                             syntax_error_msg = true;
@@ -430,7 +416,7 @@ namespace Tcp_server_queue
         {
             try
             {
-                if (Int16.Parse(data_to_parser[1].ToString())!= canDriverIxxat.number_interface)
+                if (Int16.Parse(data_to_parser[1])!= canDriverIxxat.number_interface)
                 {
                     error_code = 50;
                     syntax_error_msg = true;
@@ -459,8 +445,7 @@ namespace Tcp_server_queue
             {
                 if (data_to_parser[0] == "co")
                 {
-                    string new_interface = data_to_parser[1];
-                    if ((Int16.Parse(data_to_parser[1].ToString()))!= canDriverIxxat.number_interface)
+                    if (Int16.Parse(data_to_parser[1])!= canDriverIxxat.number_interface)
                     {
                         error_code = 50;
                         syntax_error_msg = true;
@@ -519,7 +504,7 @@ namespace Tcp_server_queue
             bool valid_baudrate = false;
             try
             {
-                if (Int16.Parse(data_to_parser[1].ToString())!= canDriverIxxat.number_interface)
+                if (Int16.Parse(data_to_parser[1])!= canDriverIxxat.number_interface)
                 {
                     error_code = 50;
                     syntax_error_msg = true;
@@ -531,7 +516,7 @@ namespace Tcp_server_queue
                     var data_after_baudrate = data_to_parser[2];
                     try
                     {
-                        baudrate = Int32.Parse(data_after_baudrate.ToString(), NumberStyles.HexNumber);
+                        baudrate = Int32.Parse(data_after_baudrate, NumberStyles.HexNumber);
                         switch (baudrate)
                         {
                             case 10:
@@ -575,11 +560,7 @@ namespace Tcp_server_queue
                                 enable_interface = false;
                                 canDriverIxxat.mCanCtl.InitLine(CanOperatingModes.Standard | CanOperatingModes.ErrFrame, canDriverIxxat.canbitRate);
                                 canDriverIxxat.mCanCtl.StartLine();
-                                bool initIxxatCAN = true;
-                                if (initIxxatCAN)
-                                {
-                                    enable_interface = true;
-                                }
+                                enable_interface = true;
                             }
                             else
                             {
@@ -608,7 +589,7 @@ namespace Tcp_server_queue
 
             try
             {
-                if (Int16.Parse(words_parser[1].ToString())!= canDriverIxxat.number_interface)
+                if (Int16.Parse(words_parser[1])!= canDriverIxxat.number_interface)
                 {
                     error_code = 50;
                     syntax_error_msg = true;
@@ -702,7 +683,7 @@ namespace Tcp_server_queue
         {
             try
             {
-                if (Int16.Parse(data_to_parser[1].ToString())!= canDriverIxxat.number_interface)
+                if (Int16.Parse(data_to_parser[1])!= canDriverIxxat.number_interface)
                 {
                     error_code = 50;
                     syntax_error_msg = true;
@@ -740,7 +721,7 @@ namespace Tcp_server_queue
         {
             try
             {
-                if (Int16.Parse(data_to_parser[1].ToString())!= can_number)
+                if (Int16.Parse(data_to_parser[1])!= can_number)
                 {
                     enable_interface = false;
                     error_code = 50;
@@ -778,7 +759,7 @@ namespace Tcp_server_queue
         /// </summary>
         public void answer_to_client(string command_data, int codeErrorEmergency, SDOhandler sdoHandlerChannel)
         {
-            string error_msg = ' '.ToString();
+            string error_msg = " ";
 
             // change_status compares this snapshot with the one taken before the command. For "a"
             // and "b" a difference latches interface_change_status, which stays set here until
@@ -875,9 +856,7 @@ namespace Tcp_server_queue
         public string error_description(int error)
         {
             string error_msg_send = "";
-            int error_code_data = error;
-
-            switch (error_code_data)
+            switch (error)
             {
                 case 48:
                     error_msg_send = "Syntax error: command not valid.";
@@ -936,7 +915,6 @@ namespace Tcp_server_queue
             CanCtrlStatus status_line = 0x00;
             bool enable_interface = false;
             string enable_state = "";
-            int enable_state_tmp = 0;
             int bitrate_tmp;
             StringBuilder sb;
             int error_warning_tmp_uint16;
