@@ -85,10 +85,9 @@ namespace CANStack
             lock(this)
             {
  
-              messageReceive = new CanMessage();
               messageReceive = message;
 
-              dataLength = (UInt16)message.DataLength;
+              dataLength = message.DataLength;
 
               // data holds 8 bytes, so the DataLength of a classic CAN frame (0 to 8) always fits.
               for (int i = 0; i < (message.DataLength); i++)

@@ -379,7 +379,7 @@ namespace CANStack
                     // Hex text is read as an integer and sent as that float value, as
                     // CanOverIp.getBytes does.
                     float f32 = value is String ? Int32.Parse((String)value, System.Globalization.NumberStyles.AllowHexSpecifier) : (float)value;
-                    by = BitConverter.GetBytes((float)f32);
+                    by = BitConverter.GetBytes(f32);
                     break;
 
                 case DATA_TYPE_CHR:

@@ -233,11 +233,6 @@ namespace CANStack
                 }
                 else if ((rxChannel.data[0] == SDO_UPLOAD_REQUEST_INT) || (rxChannel.data[0] == SDO_UPLOAD_REQUEST_8INT) || (rxChannel.data[0] == SDO_UPLOAD_REQUEST_32INT))
                 {
-                    byte[] buf = new byte[4];
-                    buf[0] = rxChannel.data[4];
-                    buf[1] = rxChannel.data[5];
-                    buf[2] = rxChannel.data[6];
-                    buf[3] = rxChannel.data[7];
                     SDOState.state = State.SDO_STATE_CONFIRMED;
                     SDOState.entry = null;
                     return (rxChannel.data);
@@ -363,7 +358,6 @@ namespace CANStack
                     SDOState.state = State.SDO_STATE_EXP_UPLOAD;
                     SDOState.entry = entry;
                     txChannel.data[0] = SDO_UPLOAD_REQUEST;
-                    txChannel.data[0] = SDO_UPLOAD_REQUEST;
                     txChannel.data[1] = (byte)(entry.getIndex() & 0xFF);
                     txChannel.data[2] = (byte)((entry.getIndex() >> 8) & 0xFF);
                 }
@@ -371,7 +365,7 @@ namespace CANStack
                     txChannel.data[3] = (byte)(entry.getSubIndex() & 0xFF);
                 else
                     txChannel.data[3] = 0;
-                txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = (byte)0;
+                txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = 0;
 
                 wh.Reset();
                 SDOTransmitData(txChannel.COBID, txChannel.data, false, txChannel.dataLength, txMessageChannel);
@@ -417,7 +411,7 @@ namespace CANStack
 
                             buffer_DataReceived = new byte[iBufSize + 8];
 
-                            commandCByte = (byte)(((byte)(resp[0])) & 0x00ff);
+                            commandCByte = (byte)(resp[0] & 0x00ff);
 
                             //segmented transaction
                             iSegNum = 0;
@@ -435,7 +429,7 @@ namespace CANStack
                                 txChannel.data[0] = buf;
                                 txChannel.data[1] = (byte)(entry.getIndex() & 0xFF);
                                 txChannel.data[2] = (byte)((entry.getIndex() >> 8) & 0xFF);
-                                txChannel.data[3] = txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = (byte)0;
+                                txChannel.data[3] = txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = 0;
                                 NotStillRqToggleBit = !NotStillRqToggleBit;
                                 SDOTransmitData(txChannel.COBID, txChannel.data, false, txChannel.dataLength, txMessageChannel);
 
@@ -461,7 +455,7 @@ namespace CANStack
                                     {
                                         case State.SDO_STATE_CONFIRMED:
                                             res = SDO_CONFIRMED;
-                                            commandCByte = (byte)(((byte)(resp[0])) & 0x01);
+                                            commandCByte = (byte)(resp[0] & 0x01);
                                             break;
                                         case State.SDO_STATE_ABORTED:
                                             res = SDO_ABORTED;
@@ -469,7 +463,7 @@ namespace CANStack
                                             break;
                                         case State.SDO_STATE_EXP_UPLOAD:
                                             res = SDO_CONFIRMED;
-                                            commandCByte = (byte)(((byte)(resp[0])) & 0x01);
+                                            commandCByte = (byte)(resp[0] & 0x01);
                                             break;
                                     }
                                 }
@@ -513,7 +507,7 @@ namespace CANStack
                 {
                     txChannel.data[3] = 0;
                 }
-                txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = (byte)0;
+                txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = 0;
                 txChannel.data[4] = (byte)(datasize & 0xFF);
                 txChannel.data[5] = (byte)((datasize & 0xFF00) >> 8);
                 txChannel.data[6] = (byte)((datasize & 0xFF0000) >> 16);
@@ -530,7 +524,6 @@ namespace CANStack
                 else
                 {
                     SDOReceive();
-                    StringBuilder text = new StringBuilder();
 
                     switch (SDOState.state)
                     {
@@ -571,7 +564,7 @@ namespace CANStack
                                 wh.Reset();
 
                                 txChannel.data[0] = SEG_MODE_SEND;
-                                txChannel.data[1] = txChannel.data[2] = txChannel.data[3] = txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = (byte)0;
+                                txChannel.data[1] = txChannel.data[2] = txChannel.data[3] = txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = 0;
 
                                 if (totalDataSize < NR_BYTE_SEG)
                                 {
@@ -590,7 +583,7 @@ namespace CANStack
                                     }
                                     else
                                     {
-                                        txChannel.data[1 + i] = (byte)(0);
+                                        txChannel.data[1 + i] = 0;
                                     }
                                 }
                             }
@@ -621,16 +614,16 @@ namespace CANStack
                                             
                                             if (ui8DownloadMsg == 0x00)
                                             {
-                                                SEG_MODE_SEND = (byte)SDO_SEGMENT_TOGGLE_BIT;
+                                                SEG_MODE_SEND = SDO_SEGMENT_TOGGLE_BIT;
                                             }
                                             else
                                             {
-                                                SEG_MODE_SEND = (byte)(0x00);
+                                                SEG_MODE_SEND = 0x00;
                                             }
                                             if (totalDataSize <= NR_BYTE_SEG)
                                             {
                                                 iIteration = ((NR_BYTE_SEG - totalDataSize) << 1) & 0xFF;
-                                                SEG_MODE_SEND |= (byte)(((byte)iIteration) | (byte)0x01);
+                                                SEG_MODE_SEND |= (byte)(iIteration | 0x01);
                                                 totalDataSize = 0;
                                                 SDO_Segm = false;
                                             }
@@ -640,7 +633,7 @@ namespace CANStack
                                                 SDO_Segm = true;
                                             }
                                             wh.Reset();
-                                            txChannel.data[0] = txChannel.data[1] = txChannel.data[2] = txChannel.data[3] = txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = (byte)0;
+                                            txChannel.data[0] = txChannel.data[1] = txChannel.data[2] = txChannel.data[3] = txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = 0;
                                             txChannel.data[0] = SEG_MODE_SEND;
 
                                             if (SDO_Segm == true)
@@ -653,7 +646,7 @@ namespace CANStack
                                                     }
                                                     else
                                                     {
-                                                        txChannel.data[1 + i] = (byte)(0);
+                                                        txChannel.data[1 + i] = 0;
                                                     }
                                                 }
                                             }
@@ -667,7 +660,7 @@ namespace CANStack
                                                         {
                                                             if ((j + iSegCount * NR_BYTE_SEG) >= dataContent.Count())
                                                             {
-                                                                txChannel.data[1 + j] = (byte)(0);
+                                                                txChannel.data[1 + j] = 0;
                                                             }
                                                             else
                                                             {
@@ -676,7 +669,7 @@ namespace CANStack
                                                         }
                                                         else
                                                         {
-                                                            txChannel.data[1 + j] = (byte)(0);
+                                                            txChannel.data[1 + j] = 0;
                                                         }
                                                     }
                                                     SDOTransmitData(txChannel.COBID, txChannel.data, false, txChannel.dataLength, txMessageChannel);
@@ -691,7 +684,7 @@ namespace CANStack
                                                         }
                                                         else
                                                         {
-                                                            txChannel.data[1 + j] = (byte)(0);
+                                                            txChannel.data[1 + j] = 0;
                                                         }
                                                     }
 
@@ -739,13 +732,13 @@ namespace CANStack
                 {
                     txChannel.data[3] = 0;
                 }
-                txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = (byte)0;
+                txChannel.data[4] = txChannel.data[5] = txChannel.data[6] = txChannel.data[7] = 0;
                 for (byteCnt = 0; byteCnt < NR_BYTE_SEG_EXP; byteCnt++)
                 {
                     if (byteCnt < dataContent.Count())
                         txChannel.data[4 + byteCnt] = dataContent[byteCnt];
                     else
-                        txChannel.data[4 + byteCnt] = (byte)0;
+                        txChannel.data[4 + byteCnt] = 0;
                 }
                 wh.Reset();
                 SDOTransmitData(txChannel.COBID, txChannel.data, false, txChannel.dataLength, txMessageChannel);
@@ -864,9 +857,7 @@ namespace CANStack
         }
         public void SDO_Handling_Data(string[] data_to_parser, Tcp_server_queue.CanDriverIxxat CanDriverIxxat, int timeout,  int IDThread, NetworkStream networkStream, Mutex[] Client_mux)
         {
-            var encoding = new System.Text.ASCIIEncoding();
             string mode = "";
-            string cobId = "";
             string index = "";
             string subIndex = "";
             string datatosend = "";
@@ -914,7 +905,7 @@ namespace CANStack
 
 
                     string number_interface = data_to_parser[1];
-                    if (short.Parse(data_to_parser[1].ToString()) != CanDriverIxxat.number_interface)
+                    if (short.Parse(data_to_parser[1]) != CanDriverIxxat.number_interface)
                     {
                         error_code = 50;
                         syntax_error_msg = true;
@@ -929,7 +920,6 @@ namespace CANStack
                                 break;
 
                             case "d":
-                                cobId = number_interface;
                                 index = data_to_parser[4];
                                 subIndex = data_to_parser[5];
                                 datatosend = data_to_parser[6];
@@ -939,7 +929,7 @@ namespace CANStack
                                 }
                                 number_ID_prev = number_ID;
                                 number_ID = data_to_parser[3];
-                                nodeid = short.Parse(number_ID.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
+                                nodeid = short.Parse(number_ID, System.Globalization.NumberStyles.AllowHexSpecifier);
                                 if (!initSDOChannels || number_ID_prev != number_ID)
                                 {
                                     // The receive thread walks the same list under this lock.
@@ -954,7 +944,7 @@ namespace CANStack
                                 sdo_timeout_ms = int.Parse(timeout_rising, System.Globalization.NumberStyles.AllowHexSpecifier);
                                 index_rtr = short.Parse(index, System.Globalization.NumberStyles.AllowHexSpecifier);
                                 subindex_rtr = short.Parse(subIndex, System.Globalization.NumberStyles.AllowHexSpecifier);
-                                entryA = new ODEntry((int)index_rtr);
+                                entryA = new ODEntry(index_rtr);
                                 entryA.setValue(datatosend);
 
                                 entryA.setIndex(index_rtr);
@@ -984,7 +974,6 @@ namespace CANStack
                                     {
                                         downloadMuxTaken = true;
                                         mCanChn_SDO_thread.Activate();
-                                        encoding.GetBytes(datatosend);
                                         int mod2 = datatosend.Length % 2;
                                         int cobDataLength = 0;
                                         if (mod2 != 0)
@@ -1071,7 +1060,7 @@ namespace CANStack
                                 sdo_timeout = false;
                                 number_ID_prev = number_ID;
                                 number_ID = data_to_parser[3];
-                                nodeid = short.Parse(number_ID.ToString(), System.Globalization.NumberStyles.AllowHexSpecifier);
+                                nodeid = short.Parse(number_ID, System.Globalization.NumberStyles.AllowHexSpecifier);
                                 if (!initSDOChannels || number_ID_prev != number_ID)
                                 {
                                     // The receive thread walks the same list under this lock.
@@ -1081,7 +1070,6 @@ namespace CANStack
                                         Init_SDOhandler(CanDriverIxxat, nodeid);
                                     }
                                 }
-                                cobId = number_interface;
                                 index = data_to_parser[4];
                                 subIndex = data_to_parser[5];
                                 timeout_rising = data_to_parser[6];
@@ -1094,7 +1082,7 @@ namespace CANStack
                                 index_rtr = short.Parse(index, System.Globalization.NumberStyles.AllowHexSpecifier);
                                 subindex_rtr = short.Parse(subIndex, System.Globalization.NumberStyles.AllowHexSpecifier);
 
-                                entryA = new ODEntry((int)index_rtr);
+                                entryA = new ODEntry(index_rtr);
                                 entryA.setIndex(index_rtr);
                                 entryA.setSubIndex(subindex_rtr);
                                 entryA.setDataType("6");
@@ -1346,7 +1334,7 @@ namespace CANStack
             SDO_connection_path -= CanOverIp.COB_ID_SLAVE;
             str.Append(SDO_connection_path.ToString("x"));
             str.Append(",");
-            int percent = (int)((float)tempcounterSDO * 7 / ((float)datasize));
+            int percent = (int)(tempcounterSDO * 7 / ((float)datasize));
             StringBuilder b2 = new StringBuilder(percent);
             b2.AppendFormat("{0:x2}", percent);
             str.Append(b2);
@@ -1392,7 +1380,7 @@ namespace CANStack
             SDO_connection_path -= CanOverIp.COB_ID_SLAVE;
             str.Append(SDO_connection_path.ToString("x"));
             str.Append(",");
-            int percent = (int)(255);
+            int percent = 255;
             StringBuilder b2 = new StringBuilder(percent);
             b2.AppendFormat("{0:x2}", percent);
             str.Append(b2);
@@ -1414,7 +1402,7 @@ namespace CANStack
             aTimer = new System.Timers.Timer(10000);
             // Hook up the Elapsed event for the timer. 
             aTimer.Elapsed += OnTimedEvent;
-            aTimer.Interval = (int.Parse(time_refresh.ToString(), System.Globalization.NumberStyles.HexNumber));
+            aTimer.Interval = int.Parse(time_refresh, System.Globalization.NumberStyles.HexNumber);
             aTimer.Enabled = true;
         }
 

@@ -465,9 +465,7 @@ namespace Tcp_server_queue
         /// </summary>
         public void set_bitRate(int baudrate)
         {
-            var bitRate_instance = baudrate;
-
-            switch (bitRate_instance)
+            switch (baudrate)
             {
                 case 10: /* 10kBaud */
                      canbitRate = CanBitrate.Cia10KBit;

@@ -35,7 +35,7 @@ namespace Tcp_server_queue
         {
             // Each enumeration starts again before the first entry.
             Position = -1;
-            return (IEnumerator)this;
+            return this;
         }
 
         public bool MoveNext()
