@@ -304,7 +304,7 @@ namespace Tcp_server_queue
                         }
                     }
                 }
-                catch (IOException e)
+                catch (IOException)
                 {
                     // On a stream failure both kinds of cleanup run: the channel disposal from the
                     // "q" path and the list removal from the closed-peer path.
@@ -379,7 +379,7 @@ namespace Tcp_server_queue
                         canDriverIxxat.Enable_interface = false;
                     }
                 }
-                catch (SocketException t)
+                catch (SocketException)
                 {
                     ContinueProcess = false;
                 }
@@ -522,9 +522,8 @@ namespace Tcp_server_queue
                             }
 
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
-                            var dato = e.InnerException;
                             error = true;
                             if (error == true)
                             {
@@ -634,15 +633,13 @@ namespace Tcp_server_queue
             processed_String = false;
 
             data_Received = data_Received.ToLower();
-            String data;
             if (data_Received.Length > 0)
             {
-                data = data_Received;
-                int size = data.Length;
+                int size = data_Received.Length;
                 for (int i = 0; i < size; i++)
                 {
                     // Check for the message delimiter.
-                    if (data[i] == '\n' || data[i] == '\r')
+                    if (data_Received[i] == '\n' || data_Received[i] == '\r')
                     {
                         command_data_tcp.Add(temp_sData.ToString());
                         if (temp_sData.Length > 0)
@@ -653,11 +650,10 @@ namespace Tcp_server_queue
                     }
                     else
                     {
-                        temp_sData.Append(data[i]);
+                        temp_sData.Append(data_Received[i]);
                     }
                 }
             }
-            data = " ";
             return processed_String;
         }
 
@@ -682,13 +678,9 @@ namespace Tcp_server_queue
             int message_count = 0;
             int interface_number = 0;
 
-            StringBuilder temp_words_search = new StringBuilder();
             data_Received = data_Received.ToLower();
-            string temp_nameReceived = data_Received;
-            words = temp_nameReceived.Split(whiteSpace);
+            words = data_Received.Split(whiteSpace);
             int nmb_word = words.Length;
-            string words_parser = data_Received;
-            char[] count_words = words_parser.ToCharArray();
             int size_string = data_Received.Length;
 
 
@@ -917,7 +909,6 @@ namespace Tcp_server_queue
                                     break;
                                 }
                                 aux = words[i + 1];
-                                String aux_interface = canDriverIxxat.number_interface.ToString();
                                 try
                                 {
                                     interface_number = Int16.Parse(aux, System.Globalization.NumberStyles.HexNumber);
@@ -1239,7 +1230,6 @@ namespace Tcp_server_queue
                                         // The mutex is released on the normal path and in the
                                         // catch below when parsing throws.
                                         mut.WaitOne();
-                                        int threadnumber = System.Threading.Thread.CurrentThread.ManagedThreadId;
                                         int can_id_number = Int32.Parse(words[i + 2], System.Globalization.NumberStyles.HexNumber);
                                         canOverIp.can_id = (uint)can_id_number;
                                         cond_lec = false;
@@ -1432,37 +1422,34 @@ namespace Tcp_server_queue
         public bool prepare_byte_canmsg(string data_canmsg, int[] byte_msg_can, int number_data_to_send)
         {
             bool limit = false;
-            string temp_data_canmsg = data_canmsg;              // Copying content with no modification of content
-            int temp_number_data_to_send = number_data_to_send;
-
-            switch (temp_number_data_to_send)
+            switch (number_data_to_send)
             {
                 case 0:
-                    limit = zero_byte_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = zero_byte_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 1:
-                    limit = one_byte_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = one_byte_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 2:
-                    limit = two_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = two_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 3:
-                    limit = three_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = three_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 4:
-                    limit = four_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = four_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 5:
-                    limit = five_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = five_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 6:
-                    limit = six_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = six_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 7:
-                    limit = seven_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = seven_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 case 8:
-                    limit = eigth_bytes_to_send(temp_data_canmsg, byte_msg_can);
+                    limit = eigth_bytes_to_send(data_canmsg, byte_msg_can);
                     break;
                 default:
                     limit = false;
@@ -1479,10 +1466,9 @@ namespace Tcp_server_queue
         public bool eigth_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             try
             {
-                tempData_send = tempData_handling.Remove(2);   //First byte
+                tempData_send = data_canmsg.Remove(2);   //First byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1491,7 +1477,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(4);
+                tempData_send = data_canmsg.Remove(4);
                 tempData_send = tempData_send.Remove(0, 2);
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1501,7 +1487,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(6);
+                tempData_send = data_canmsg.Remove(6);
                 tempData_send = tempData_send.Remove(0, 4);
                 byte_msg_can[2] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1511,7 +1497,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(8);
+                tempData_send = data_canmsg.Remove(8);
                 tempData_send = tempData_send.Remove(0, 6);
                 byte_msg_can[3] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1521,7 +1507,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(10);
+                tempData_send = data_canmsg.Remove(10);
                 tempData_send = tempData_send.Remove(0, 8);
                 byte_msg_can[4] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1531,7 +1517,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(12);
+                tempData_send = data_canmsg.Remove(12);
                 tempData_send = tempData_send.Remove(0, 10);
                 byte_msg_can[5] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1541,7 +1527,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(14);
+                tempData_send = data_canmsg.Remove(14);
                 tempData_send = tempData_send.Remove(0, 12);
                 byte_msg_can[6] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1553,7 +1539,7 @@ namespace Tcp_server_queue
             {
                 // The last byte takes everything after position 14, so the text must be exactly 16
                 // characters to give one byte.
-                tempData_send = tempData_handling.Remove(0, 14);
+                tempData_send = data_canmsg.Remove(0, 14);
                 byte_msg_can[7] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1569,11 +1555,10 @@ namespace Tcp_server_queue
         public bool two_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             int i;
             try
             {
-                tempData_send = tempData_handling.Remove(2);         //First byte
+                tempData_send = data_canmsg.Remove(2);         //First byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1582,7 +1567,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(0, 2);       //Second byte
+                tempData_send = data_canmsg.Remove(0, 2);       //Second byte
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 for (i = 2; i < 8; i++)
                     byte_msg_can[i] = 0;
@@ -1612,10 +1597,9 @@ namespace Tcp_server_queue
         public bool one_byte_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             try
             {
-                tempData_send = tempData_handling;         //First byte
+                tempData_send = data_canmsg;         //First byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 for (int i = 1; i < 8; i++)
                     byte_msg_can[i] = 0;
@@ -1633,11 +1617,10 @@ namespace Tcp_server_queue
         public bool three_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             int i;
             try
             {
-                tempData_send = tempData_handling.Remove(2);   //first byte
+                tempData_send = data_canmsg.Remove(2);   //first byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1646,7 +1629,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(4);   //second byte
+                tempData_send = data_canmsg.Remove(4);   //second byte
                 tempData_send = tempData_send.Remove(0, 2);
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1656,7 +1639,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(0, 4); //third byte
+                tempData_send = data_canmsg.Remove(0, 4); //third byte
                 byte_msg_can[2] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 for (i = 3; i < 8; i++)
                     byte_msg_can[i] = 0;
@@ -1671,11 +1654,10 @@ namespace Tcp_server_queue
         public bool four_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             int i;
             try
             {
-                tempData_send = tempData_handling.Remove(2); //first byte
+                tempData_send = data_canmsg.Remove(2); //first byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1684,7 +1666,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(4); //second byte
+                tempData_send = data_canmsg.Remove(4); //second byte
                 tempData_send = tempData_send.Remove(0, 2);
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1694,7 +1676,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(6); //third byte
+                tempData_send = data_canmsg.Remove(6); //third byte
                 tempData_send = tempData_send.Remove(0, 4);
                 byte_msg_can[2] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1704,7 +1686,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(0, 6); //fourth byte
+                tempData_send = data_canmsg.Remove(0, 6); //fourth byte
                 byte_msg_can[3] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 for (i = 4; i < 8; i++)
                     byte_msg_can[i] = 0;
@@ -1719,11 +1701,10 @@ namespace Tcp_server_queue
         public bool five_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             int i;
             try
             {
-                tempData_send = tempData_handling.Remove(2); //first byte
+                tempData_send = data_canmsg.Remove(2); //first byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1732,7 +1713,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(4); //second byte
+                tempData_send = data_canmsg.Remove(4); //second byte
                 tempData_send = tempData_send.Remove(0, 2);
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1742,7 +1723,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(6); //third byte
+                tempData_send = data_canmsg.Remove(6); //third byte
                 tempData_send = tempData_send.Remove(0, 4);
                 byte_msg_can[2] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1752,7 +1733,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(8); //fourth byte
+                tempData_send = data_canmsg.Remove(8); //fourth byte
                 tempData_send = tempData_send.Remove(0, 6);
                 byte_msg_can[3] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1762,7 +1743,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(0, 8); //fifth byte
+                tempData_send = data_canmsg.Remove(0, 8); //fifth byte
                 byte_msg_can[4] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 for (i = 5; i < 8; i++)
                     byte_msg_can[i] = 0;
@@ -1777,11 +1758,10 @@ namespace Tcp_server_queue
         public bool six_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             int i;
             try
             {
-                tempData_send = tempData_handling.Remove(2); //first byte
+                tempData_send = data_canmsg.Remove(2); //first byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1790,7 +1770,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(4);//second byte
+                tempData_send = data_canmsg.Remove(4);//second byte
                 tempData_send = tempData_send.Remove(0, 2);
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1800,7 +1780,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(6); //third byte
+                tempData_send = data_canmsg.Remove(6); //third byte
                 tempData_send = tempData_send.Remove(0, 4);
                 byte_msg_can[2] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1810,7 +1790,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(8); //fourth byte
+                tempData_send = data_canmsg.Remove(8); //fourth byte
                 tempData_send = tempData_send.Remove(0, 6);
                 byte_msg_can[3] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1820,7 +1800,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(10); //fifth byte
+                tempData_send = data_canmsg.Remove(10); //fifth byte
                 tempData_send = tempData_send.Remove(0, 8);
                 byte_msg_can[4] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1830,7 +1810,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(0, 10); //sixth byte
+                tempData_send = data_canmsg.Remove(0, 10); //sixth byte
                 byte_msg_can[5] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 for (i = 6; i < 8; i++)
                     byte_msg_can[i] = 0;
@@ -1848,10 +1828,9 @@ namespace Tcp_server_queue
         public bool seven_bytes_to_send(string data_canmsg, int[] byte_msg_can)
         {
             string tempData_send;
-            string tempData_handling = data_canmsg;
             try
             {
-                tempData_send = tempData_handling.Remove(2); //first byte
+                tempData_send = data_canmsg.Remove(2); //first byte
                 byte_msg_can[0] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
             catch
@@ -1860,7 +1839,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(4); //second byte
+                tempData_send = data_canmsg.Remove(4); //second byte
                 tempData_send = tempData_send.Remove(0, 2);
                 byte_msg_can[1] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1870,7 +1849,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(6); //third byte
+                tempData_send = data_canmsg.Remove(6); //third byte
                 tempData_send = tempData_send.Remove(0, 4);
                 byte_msg_can[2] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1880,7 +1859,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(8); //fourth byte
+                tempData_send = data_canmsg.Remove(8); //fourth byte
                 tempData_send = tempData_send.Remove(0, 6);
                 byte_msg_can[3] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1890,7 +1869,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(10); //fifth byte
+                tempData_send = data_canmsg.Remove(10); //fifth byte
                 tempData_send = tempData_send.Remove(0, 8);
                 byte_msg_can[4] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1900,7 +1879,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(12); //sixth byte
+                tempData_send = data_canmsg.Remove(12); //sixth byte
                 tempData_send = tempData_send.Remove(0, 10);
                 byte_msg_can[5] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
             }
@@ -1910,7 +1889,7 @@ namespace Tcp_server_queue
             }
             try
             {
-                tempData_send = tempData_handling.Remove(0, 12); //seven byte
+                tempData_send = data_canmsg.Remove(0, 12); //seven byte
                 byte_msg_can[6] = Int16.Parse(tempData_send, System.Globalization.NumberStyles.HexNumber);
                 byte_msg_can[7] = 0;
                 return true;
@@ -1930,7 +1909,6 @@ namespace Tcp_server_queue
         {
             StringBuilder strBldr = new StringBuilder();
             CanMessage temp_queueCanMessage;
-            temp_queueCanMessage = new CanMessage();
             if (t_canDriverIxxat.queueCanMessage_TX != null && t_canDriverIxxat.Tx_notification)
             {
                 bool itAddMessage = false;
@@ -1938,8 +1916,7 @@ namespace Tcp_server_queue
                 if (itAddMessage == true && canOverIp.enable_tx_notification == 1)
                 {
                     strBldr = transmit_COB_notification_local(t_canDriverIxxat, temp_queueCanMessage);
-                    byte[] byte_data = new byte[ClientSocket.ReceiveBufferSize];
-                    byte_data = Encoding.ASCII.GetBytes(strBldr.ToString());
+                    byte[] byte_data = Encoding.ASCII.GetBytes(strBldr.ToString());
                     try
                     {
                         if (byte_data.Length > 0)
@@ -1950,9 +1927,8 @@ namespace Tcp_server_queue
                             }                                                                                        // or writing in port is still allow.
                         }
                     }
-                    catch (Exception exNetWrite)
+                    catch (Exception)
                     {
-                        var dato = exNetWrite.InnerException;
                     }
                     finally
                     {
@@ -1991,7 +1967,7 @@ namespace Tcp_server_queue
             temp_string.Append(",");
             try
             {
-                StringBuilder data_str = new StringBuilder((int)queueCanMessage.DataLength);
+                StringBuilder data_str = new StringBuilder(queueCanMessage.DataLength);
                 for (int i = 0; i < 8; i++)
                     temp_Data[i] = queueCanMessage.get_Data(i);
                 foreach (byte b_data in temp_Data)
@@ -2016,7 +1992,6 @@ namespace Tcp_server_queue
             int temp_mask_id;
             int message_count;
             uint temp_code_id;
-            uint temp_msg_id;
             uint temp_id_queue;
             bool analysis_result = false;
             byte[] byte_data;
@@ -2061,7 +2036,7 @@ namespace Tcp_server_queue
                                 }                                                                                        // or writing in port is still allow.
                             }
                         }
-                        catch (Exception exNetWrite)
+                        catch (Exception)
                         {
                         }
                         finally
@@ -2125,7 +2100,7 @@ namespace Tcp_server_queue
             temp_string.Append(",");
             try
             {
-                StringBuilder data_str = new StringBuilder((int)queueCanMessage.DataLength);
+                StringBuilder data_str = new StringBuilder(queueCanMessage.DataLength);
                 for (int i = 0; i < 8; i++)
                     temp_Data[i] = queueCanMessage.get_Data(i);
                 foreach (byte b_data in temp_Data)
@@ -2253,7 +2228,7 @@ namespace Tcp_server_queue
                         mRxEvent.WaitOne(cstRxThreadTimeout);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     rx_terminate = true;
                 }
@@ -2296,9 +2271,8 @@ namespace Tcp_server_queue
                     sdoHandlerChannel.sdo_upload = false;
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                var System_exception = e.InnerException as SocketException;
             }
         }
 

@@ -219,7 +219,7 @@ namespace Tcp_server_queue
                 catch (ThreadAbortException e)
                 {
                     EventLog.WriteEntry(service_name, e.ToString());
-                    EventLog.WriteEntry(service_name, "Can Over Ip Close Sbagliata"); ;
+                    EventLog.WriteEntry(service_name, "Can Over Ip Close Sbagliata");
                 }
             }
             catch (System.Threading.ThreadAbortException e)
@@ -467,7 +467,7 @@ namespace Tcp_server_queue
                         search = false;
                     }
 
-                } while ((bool)tableForFilter.MoveNext());
+                } while (tableForFilter.MoveNext());
             }
             return search;
         }
@@ -637,7 +637,7 @@ namespace Tcp_server_queue
                         strBuilder.AppendFormat("{0:X} ", t_queueCanMessage.Identifier);
                         strBuilder.AppendFormat("{0:X} ", t_queueCanMessage.DataLength);
 
-                        for (int i = 0; i < (int)t_queueCanMessage.DataLength; i++)
+                        for (int i = 0; i < t_queueCanMessage.DataLength; i++)
                         {
                             strBuilder.AppendFormat("{0:X} ", t_queueCanMessage.get_Data(i));
                         }
@@ -689,8 +689,7 @@ namespace Tcp_server_queue
                             if (clientList.canOverIp.enable_tx_notification == 1)
                             {
                                 StringBuilderX2 = transmit_COB_notification_local(t_canDriverIxxat, t_queueCanMessageSaveTX);
-                                byte[] echoBytesX = new byte[clientList.ClientSocket.ReceiveBufferSize];
-                                echoBytesX = Encoding.ASCII.GetBytes(StringBuilderX2.ToString());
+                                byte[] echoBytesX = Encoding.ASCII.GetBytes(StringBuilderX2.ToString());
 
                                 try
                                 {
@@ -867,9 +866,8 @@ namespace Tcp_server_queue
                 }
                 rmkLocal.Close();
             }
-            catch (System.Exception e)
+            catch (System.Exception)
             {
-                string err = e.ToString();
             }
         }
         /// <summary>
