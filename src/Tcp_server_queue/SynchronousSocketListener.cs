@@ -34,9 +34,9 @@ namespace Tcp_server_queue
         const string NAME_SRV = "CanOverIpSrv";
 
         public static List<ClientHandler> client_connected = new List<ClientHandler>();
-        public static table_can_messages.client_messages messages_current_01 = new table_can_messages.client_messages();
+        public static table_can_messages.client_messages messages_current = new table_can_messages.client_messages();
 
-        public static IPAddress address_test = null;
+        public static IPAddress listen_address = null;
         
 
         public static string service_name = " ";
@@ -160,20 +160,20 @@ namespace Tcp_server_queue
 
             if (BindToPublic != 0)
             {
-                address_test = IPAddress.Parse(ALL_ADDRESS);                                
+                listen_address = IPAddress.Parse(ALL_ADDRESS);                                
             }
             else
             {
-                address_test = IPAddress.Parse(DEFAULT_ADDRESS);
+                listen_address = IPAddress.Parse(DEFAULT_ADDRESS);
                 
             }
             
-                            listener = new TcpListener(address_test, portNum);
+                            listener = new TcpListener(listen_address, portNum);
             
 
             try
             {
-                EventLog.WriteEntry(service_name, "Start listening on " + address_test.ToString() + ":" + portNum.ToString());
+                EventLog.WriteEntry(service_name, "Start listening on " + listen_address.ToString() + ":" + portNum.ToString());
                 // Create a TCP/IP listener and start it
                 listener.Start();
 
@@ -250,7 +250,7 @@ namespace Tcp_server_queue
         /// </summary>
         public static bool analysis_cob_id(int temp_mask_id, UInt32 temp_code_id, UInt32 msg_id_queue)
         {
-            bool banlysis = false;
+            bool analysis_result = false;
 
             // The casts to int keep the low 32 bits, so ids at or above 0x80000000 become negative
             // but compare the same way.
@@ -259,20 +259,20 @@ namespace Tcp_server_queue
 
             if (value_2 == value_1)
             {
-                banlysis = false;
+                analysis_result = false;
             }
             else
             {
-                banlysis = true;
+                analysis_result = true;
             }
 
             if (temp_mask_id == 0 && temp_code_id == 0)
             {
-                banlysis = false;
+                analysis_result = false;
             }
 
 
-            return banlysis;
+            return analysis_result;
         }
 
         /// <summary>
@@ -280,35 +280,35 @@ namespace Tcp_server_queue
         /// </summary>
         public static StringBuilder transmit_rtr_cob(CanDriverIxxat t_canDriverIxxat, CanMessage queueCanMessage)
         {
-            StringBuilder StringBuilderXX = new StringBuilder();
-            StringBuilderXX.Append("\r");
-            StringBuilderXX.Append("P,");
-            StringBuilder md_numS = new StringBuilder(t_canDriverIxxat.number_interface * 2);
+            StringBuilder notice = new StringBuilder();
+            notice.Append("\r");
+            notice.Append("P,");
+            StringBuilder md_num = new StringBuilder(t_canDriverIxxat.number_interface * 2);
             // Only the low byte of the interface number is written, so 256 would print as "00".
-            byte number_interfaceS = (byte)t_canDriverIxxat.number_interface;
-            md_numS.AppendFormat("{0:x2}", number_interfaceS);
-            StringBuilderXX.Append(md_numS);
-            StringBuilderXX.Append(",");
+            byte number_interface = (byte)t_canDriverIxxat.number_interface;
+            md_num.AppendFormat("{0:x2}", number_interface);
+            notice.Append(md_num);
+            notice.Append(",");
 
-            byte[] bytes_num_cobS = BitConverter.GetBytes(queueCanMessage.Identifier);
-            StringBuilder md_id_S = new StringBuilder(bytes_num_cobS.Length);
+            byte[] bytes_num_cob = BitConverter.GetBytes(queueCanMessage.Identifier);
+            StringBuilder md_id = new StringBuilder(bytes_num_cob.Length);
 
             // Reversing gives big-endian order, so the hex reads most significant byte first.
             if (BitConverter.IsLittleEndian)
-                Array.Reverse(bytes_num_cobS);
+                Array.Reverse(bytes_num_cob);
 
-            foreach (byte data in bytes_num_cobS)
+            foreach (byte data in bytes_num_cob)
             {
-                md_id_S.AppendFormat("{0:x2}", data);
+                md_id.AppendFormat("{0:x2}", data);
             }
 
             // Drops the top two bytes of the 4-byte id, leaving 4 hex digits; id 0x00000185 gives
             // "0185", and extended ids above 0xFFFF lose their upper bits.
-            md_id_S.Remove(0, 4);
-            StringBuilderXX.Append(md_id_S);
-            StringBuilderXX.Append("\r");
+            md_id.Remove(0, 4);
+            notice.Append(md_id);
+            notice.Append("\r");
 
-            return StringBuilderXX;
+            return notice;
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace Tcp_server_queue
         /// </summary>
         public static void RTR_notification(CanDriverIxxat t_canDriverIxxat, CanMessage t_queueCanMessageSave)
         {
-            StringBuilder StringBuilderX6 = new StringBuilder();
+            StringBuilder notice = new StringBuilder();
             int local_rtr = 0;
             local_rtr = client_RTR_note_send();
 
@@ -326,18 +326,18 @@ namespace Tcp_server_queue
             {
                 if (clientList.canOverIp.enable_tx_notification == 1 && local_rtr != 0)
                 {
-                    StringBuilderX6 = transmit_rtr_cob(t_canDriverIxxat, t_queueCanMessageSave);  
-                    byte[] echoBytesX = Encoding.ASCII.GetBytes(StringBuilderX6.ToString());
+                    notice = transmit_rtr_cob(t_canDriverIxxat, t_queueCanMessageSave);  
+                    byte[] notice_bytes = Encoding.ASCII.GetBytes(notice.ToString());
 
                     try
                     {
-                        if (echoBytesX.Length > 0)
+                        if (notice_bytes.Length > 0)
                         {
                             // Locks on the stream so this write does not interleave with writes
                             // from client threads to the same socket.
                             lock (clientList.networkStream)
                             {
-                                clientList.networkStream.Write(echoBytesX, 0, echoBytesX.Length);
+                                clientList.networkStream.Write(notice_bytes, 0, notice_bytes.Length);
                             }
                         }
                     }
@@ -369,7 +369,7 @@ namespace Tcp_server_queue
                         // flag and this client's RTR flag, so each request is announced once.
                         clientList.canOverIp.response.Length = 0;
                         t_canDriverIxxat.Tx_notification = false;
-                        StringBuilderX6.Length = 0;
+                        notice.Length = 0;
                         clientList.canOverIp.enable_RTR_notification = 0;
 
                     }
@@ -383,16 +383,16 @@ namespace Tcp_server_queue
         /// </summary>
         public static StringBuilder transmit_COB_notification_local(CanDriverIxxat t_canDriverIxxat, CanMessage queueCanMessage)
         {
-            StringBuilder StringBuilder4 = new StringBuilder();
+            StringBuilder notice = new StringBuilder();
             byte[] data_notifica = new byte[8];
 
-            StringBuilder4.Append("\r");
-            StringBuilder4.Append("N,");
+            notice.Append("\r");
+            notice.Append("N,");
             StringBuilder md_num = new StringBuilder(t_canDriverIxxat.number_interface * 2);
             byte number_interface = (byte)t_canDriverIxxat.number_interface;
             md_num.AppendFormat("{0:x2}", number_interface);
-            StringBuilder4.Append(md_num);
-            StringBuilder4.Append(",");
+            notice.Append(md_num);
+            notice.Append(",");
 
             byte[] bytes_num_cob = BitConverter.GetBytes(queueCanMessage.Identifier);
             StringBuilder md_id = new StringBuilder(bytes_num_cob.Length);
@@ -405,8 +405,8 @@ namespace Tcp_server_queue
                 md_id.AppendFormat("{0:x2}", data);
             }
             md_id.Remove(0, 4);
-            StringBuilder4.Append(md_id);
-            StringBuilder4.Append(",");
+            notice.Append(md_id);
+            notice.Append(",");
 
             try
             {
@@ -425,12 +425,12 @@ namespace Tcp_server_queue
                 // Reads all 8 bytes, then keeps only DataLength*2 hex digits; DLC 3 keeps 6 of the
                 // 16.
                 md_data = md_data.Remove(queueCanMessage.DataLength * 2, data_notifica.Length * 2 - (queueCanMessage.DataLength * 2));
-                StringBuilder4.Append(md_data);
+                notice.Append(md_data);
             }
             catch { }
             
-            StringBuilder4.Append("\r");
-            return StringBuilder4;
+            notice.Append("\r");
+            return notice;
         }
         /// <summary>
         /// Returns true when the table holds an entry with this client number and exactly this
@@ -479,17 +479,17 @@ namespace Tcp_server_queue
         public static StringBuilder client_RX_COB_notification_local(CanDriverIxxat t_canDriverIxxat, CanMessage queueCanMessage)
         {
             
-            StringBuilder StringBuilder4 = new StringBuilder();
+            StringBuilder notice = new StringBuilder();
             byte[] data_notifica = new byte[8];
 
 
-            StringBuilder4.Append("\r");
-            StringBuilder4.Append("M,");
+            notice.Append("\r");
+            notice.Append("M,");
             StringBuilder md_num = new StringBuilder(t_canDriverIxxat.number_interface * 2);
             byte number_interface = (byte)t_canDriverIxxat.number_interface;
             md_num.AppendFormat("{0:x2}", number_interface);
-            StringBuilder4.Append(md_num);
-            StringBuilder4.Append(",");
+            notice.Append(md_num);
+            notice.Append(",");
 
             byte[] bytes_num_cob = BitConverter.GetBytes(queueCanMessage.Identifier);
             StringBuilder md_id = new StringBuilder(bytes_num_cob.Length);
@@ -502,8 +502,8 @@ namespace Tcp_server_queue
                 md_id.AppendFormat("{0:x2}", data);
             }
             md_id.Remove(0, 4);
-            StringBuilder4.Append(md_id);
-            StringBuilder4.Append(",");
+            notice.Append(md_id);
+            notice.Append(",");
 
             try
             {
@@ -519,12 +519,12 @@ namespace Tcp_server_queue
                 }
                 md_data = md_data.Remove(queueCanMessage.DataLength * 2, data_notifica.Length * 2 - (queueCanMessage.DataLength * 2));
                 if(md_data.Length != 0)
-                    StringBuilder4.Append(md_data);
+                    notice.Append(md_data);
             }
             catch { }
             
-            StringBuilder4.Append("\r");
-            return StringBuilder4;
+            notice.Append("\r");
+            return notice;
         }
 
         public void startServer(string name_service)
@@ -674,7 +674,7 @@ namespace Tcp_server_queue
         /// </summary>
         public static void TX_notification(CanDriverIxxat t_canDriverIxxat, CanMessage t_queueCanMessageSave, CanMessage t_queueCanMessageSaveTX)
         {
-            StringBuilder StringBuilderX2 = new StringBuilder();
+            StringBuilder notice = new StringBuilder();
             if (t_canDriverIxxat.queueCanMessage_TX != null && t_canDriverIxxat.Tx_notification)
             {
                     bool getResult = false;
@@ -688,16 +688,16 @@ namespace Tcp_server_queue
                         {
                             if (clientList.canOverIp.enable_tx_notification == 1)
                             {
-                                StringBuilderX2 = transmit_COB_notification_local(t_canDriverIxxat, t_queueCanMessageSaveTX);
-                                byte[] echoBytesX = Encoding.ASCII.GetBytes(StringBuilderX2.ToString());
+                                notice = transmit_COB_notification_local(t_canDriverIxxat, t_queueCanMessageSaveTX);
+                                byte[] notice_bytes = Encoding.ASCII.GetBytes(notice.ToString());
 
                                 try
                                 {
-                                    if (echoBytesX.Length > 0)
+                                    if (notice_bytes.Length > 0)
                                     {
                                         lock (clientList.networkStream)
                                         {
-                                            clientList.networkStream.Write(echoBytesX, 0, echoBytesX.Length);
+                                            clientList.networkStream.Write(notice_bytes, 0, notice_bytes.Length);
                                         }
                                     }
                                 }
@@ -727,7 +727,7 @@ namespace Tcp_server_queue
                                     // clients in the same loop are still sent it, because the flag
                                     // is checked only before the loop.
                                     t_canDriverIxxat.Tx_notification = false;
-                                    StringBuilderX2.Length = 0;
+                                    notice.Length = 0;
                                 }
                             }
                         }
@@ -739,23 +739,23 @@ namespace Tcp_server_queue
 
         public static void status_notification(CanDriverIxxat t_canDriverIxxat)
         {
-            StringBuilder StringBuilderX4 = new StringBuilder();
+            StringBuilder notice = new StringBuilder();
             foreach (ClientHandler clientList in client_connected)
             {
                 clientList.canOverIp.getStatusUpdate();
                 if (clientList.canOverIp.change_status == true)
                 {
-                    // StringBuilderX4 is never filled, so the status write sends zero bytes.
-                    byte[] echoBytesX = Encoding.ASCII.GetBytes(StringBuilderX4.ToString());
+                    // The notice is never filled, so the status write sends zero bytes.
+                    byte[] notice_bytes = Encoding.ASCII.GetBytes(notice.ToString());
 
                     lock (clientList.networkStream)
                     {
-                        clientList.networkStream.Write(echoBytesX, 0, echoBytesX.Length);
+                        clientList.networkStream.Write(notice_bytes, 0, notice_bytes.Length);
                     }
                     
                     clientList.canOverIp.response.Length = 0;
                     t_canDriverIxxat.Tx_notification = false;
-                    StringBuilderX4.Length = 0;
+                    notice.Length = 0;
                     clientList.canOverIp.change_status = false;
                 }
             }
