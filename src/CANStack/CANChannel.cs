@@ -16,7 +16,7 @@ namespace CANStack
         public UInt32 mask;
         public UInt16 dataLength;
         public delegate void ReceiveCallback();
-        private event ReceiveCallback f;
+        private event ReceiveCallback receiveCallbacks;
         /// <summary>
         /// Handlers are added and removed with a compare-exchange loop, so concurrent subscribers
         /// do not overwrite each other's delegate lists and no lock is needed.
@@ -25,30 +25,30 @@ namespace CANStack
         {
             add
             {
-                ReceiveCallback p, q;
+                ReceiveCallback current, expected;
 
-                p = f;
+                current = receiveCallbacks;
                 do
                 {
-                    q = p;
-                    ReceiveCallback r = (ReceiveCallback)Delegate.Combine(q, value);
-                    p = System.Threading.Interlocked.CompareExchange<ReceiveCallback>(ref f, r, q);
+                    expected = current;
+                    ReceiveCallback updated = (ReceiveCallback)Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<ReceiveCallback>(ref receiveCallbacks, updated, expected);
 
-                } while (p != q);
+                } while (current != expected);
             }
 
             remove
             {
-                ReceiveCallback p, q;
+                ReceiveCallback current, expected;
 
-                p = f;
+                current = receiveCallbacks;
                 do
                 {
-                    q = p;
-                    ReceiveCallback r = (ReceiveCallback)Delegate.Remove(q, value);
-                    p = System.Threading.Interlocked.CompareExchange<ReceiveCallback>(ref f, r, q);
+                    expected = current;
+                    ReceiveCallback updated = (ReceiveCallback)Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<ReceiveCallback>(ref receiveCallbacks, updated, expected);
                   
-                } while (p != q);
+                } while (current != expected);
             }
         }
 
@@ -95,7 +95,7 @@ namespace CANStack
                      data[i] = message[i];
               }
 
-              f();
+              receiveCallbacks();
 
             }
                 

@@ -862,7 +862,7 @@ namespace CANStack
             string subIndex = "";
             string datatosend = "";
             string timeout_rising = "";
-            int s32 = 0;
+            int datasize = 0;
             int res = 0;
 
             ODEntry entryA = null;
@@ -992,33 +992,33 @@ namespace CANStack
                                             cobdataByte[i] = byte.Parse(byteValue,
                                                     System.Globalization.NumberStyles.HexNumber);
                                         }
-                                        s32 = cobdataByte.Length;
-                                        if (s32 > 1000)
+                                        datasize = cobdataByte.Length;
+                                        if (datasize > 1000)
                                         {
                                             sdo_download_segmented = true;
                                             networkStream_global = networkStream;
                                             counterSDO = 0;
-                                            datasize_global = (s32) / 255;
+                                            datasize_global = (datasize) / 255;
                                             RefreshMessageTimerInit(refresh_period);
                                         }
                                         flag = SDO_INIT_DOWLOAD_REQUEST;
-                                        if (s32 == 2)
+                                        if (datasize == 2)
                                         {
                                             flag = SDO_EXP_DOWN_16INT;
-                                            res = SDODownloadExpedited(entryA, s32, flag, cobdataByte, SDO_txChannel, networkStream);
+                                            res = SDODownloadExpedited(entryA, datasize, flag, cobdataByte, SDO_txChannel, networkStream);
                                         }
-                                        else if (s32 == 1)
+                                        else if (datasize == 1)
                                         {
                                             flag = SDO_EXP_DOWN_8INT;
-                                            res = SDODownloadExpedited(entryA, s32, flag, cobdataByte, SDO_txChannel, networkStream);
+                                            res = SDODownloadExpedited(entryA, datasize, flag, cobdataByte, SDO_txChannel, networkStream);
                                         }
-                                        else if (s32 == 4)
+                                        else if (datasize == 4)
                                         {
                                             flag = SDO_EXP_DOWN_32INT;
-                                            res = SDODownloadExpedited(entryA, s32, flag, cobdataByte, SDO_txChannel, networkStream);
+                                            res = SDODownloadExpedited(entryA, datasize, flag, cobdataByte, SDO_txChannel, networkStream);
                                         }
                                         else{
-                                            res = SDODownload(entryA, s32, flag, cobdataByte, SDO_txChannel, networkStream);
+                                            res = SDODownload(entryA, datasize, flag, cobdataByte, SDO_txChannel, networkStream);
                                             sdo_download_segmented = false;
                                         }
                                         mCanChn_SDO_thread.Deactivate();
@@ -1114,7 +1114,7 @@ namespace CANStack
                                         }
 
                                         sdo_upload_segmented = false;
-                                        res = SDOUpload(entryA, s32, SDO_UPLOAD_REQUEST, SDO_txChannel, timeout);
+                                        res = SDOUpload(entryA, datasize, SDO_UPLOAD_REQUEST, SDO_txChannel, timeout);
 
                                         if (sdo_segmented_finished)
                                         {

@@ -140,14 +140,14 @@ namespace Tcp_server_queue
             public string data_value;
             public string timeout;
 
-            public SDODataType(string str1, string str2, string str3, string str4, string str5, string str6)
+            public SDODataType(string interface_number, string number_ID, string index, string sub_index, string data_value, string timeout)
             {
-                interface_number = str1;
-                number_ID = str2;
-                index = str3;
-                sub_index = str4;
-                data_value = str5;
-                timeout = str6;
+                this.interface_number = interface_number;
+                this.number_ID = number_ID;
+                this.index = index;
+                this.sub_index = sub_index;
+                this.data_value = data_value;
+                this.timeout = timeout;
             }
         }
 
@@ -155,10 +155,10 @@ namespace Tcp_server_queue
         {
             public int x, y;
 
-            public CoOrds(int p1, int p2)
+            public CoOrds(int x, int y)
             {
-                x = p1;
-                y = p2;
+                this.x = x;
+                this.y = y;
             }
         }
 
@@ -1161,7 +1161,7 @@ namespace Tcp_server_queue
         public void answer_query()
         {
             int ixxat_interfaces_available = 0;
-            ixxat_interface.interface_available interfase_instance = new ixxat_interface.interface_available();
+            ixxat_interface.interface_available interface_instance = new ixxat_interface.interface_available();
 
             if (canDriverIxxat.interfaces_Ixxat != null)
             {
@@ -1182,8 +1182,8 @@ namespace Tcp_server_queue
                 {
                     // getInstance is called again for each entry, so the numbers listed are
                     // whatever it returns on each call.
-                    interfase_instance = canDriverIxxat.getInstance();
-                    response.Append(interfase_instance.interface_number);
+                    interface_instance = canDriverIxxat.getInstance();
+                    response.Append(interface_instance.interface_number);
                     response.Append(",");
                     response.Append("Interface Ixxat\r");
                 }

@@ -68,7 +68,7 @@ namespace Tcp_server_queue
         /// This entry is read by RX_notification as the filter being checked against each received
         /// frame.
         /// </summary>
-        public table_can_messages.client_messages messages_current_01 = new table_can_messages.client_messages();
+        public table_can_messages.client_messages messages_current = new table_can_messages.client_messages();
         public table_can_messages tableMessages = new table_can_messages();
         //sdo_message_notification data
         public int dataThread = 0;
@@ -140,7 +140,7 @@ namespace Tcp_server_queue
         /// </summary>
         public void Process()
         {
-            int NameLength;
+            int bytesRead;
             // A command ends at CR, LF or NUL. "\r\n" therefore yields an extra empty command,
             // which ProcessDataReceived ignores.
             Char[] whiteSpace = new char[] { '\r', '\n', '\0' };
@@ -160,11 +160,11 @@ namespace Tcp_server_queue
                     networkStream.ReadTimeout = -1;
                     do
                     {
-                        NameLength = networkStream.Read(bytes, 0, bytes.Length);
+                        bytesRead = networkStream.Read(bytes, 0, bytes.Length);
                         // A zero-byte read means the peer closed the connection. Cleanup then goes
                         // through the client-removal path instead of the "q" path.
-                        if (NameLength == 0) { connection_closed = true; break; }
-                        dataReceived = sb.Append(Encoding.UTF8.GetString(bytes, 0, NameLength));
+                        if (bytesRead == 0) { connection_closed = true; break; }
+                        dataReceived = sb.Append(Encoding.UTF8.GetString(bytes, 0, bytesRead));
                         // Every complete command in the buffer is handled before the next read, so
                         // several commands in one packet are all processed.
                         while (sb.Length > 0 && ContinueProcess)
@@ -2007,9 +2007,9 @@ namespace Tcp_server_queue
                     // first filter that reports a match.
                     for (i = 0; i < message_count; i++)
                     {
-                        messages_current_01 = tableMessages.table_Client_Messages[i];
-                        temp_mask_id = messages_current_01.mask_id;
-                        temp_code_id = messages_current_01.msg_id;
+                        messages_current = tableMessages.table_Client_Messages[i];
+                        temp_mask_id = messages_current.mask_id;
+                        temp_code_id = messages_current.msg_id;
                         temp_id_queue = t_queueCanMessageSave.Identifier;
                         analysis_result = analysis_cob_id(temp_mask_id, temp_code_id, temp_id_queue);
                         if (analysis_result == false)
@@ -2020,7 +2020,7 @@ namespace Tcp_server_queue
                     // A received frame is forwarded only when it matches, the filter entry enables
                     // received-frame notification, and no SDO upload or download is in progress.
                     // This keeps SDO traffic out of the "M," stream.
-                    if (analysis_result == false && (messages_current_01.rx_Cob == 1) && (sdoHandlerChannel.sdo_upload == false) && (sdoHandlerChannel.sdo_download == false))
+                    if (analysis_result == false && (messages_current.rx_Cob == 1) && (sdoHandlerChannel.sdo_upload == false) && (sdoHandlerChannel.sdo_download == false))
                     {
                         try
                         {

@@ -30,11 +30,11 @@ namespace Tcp_server_queue
             public bool enable_interface;
             public bool error_interface;
 
-            public interface_available( int num1, IVciDevice device, uint num2, bool enable, bool error)
+            public interface_available( int interface_number, IVciDevice device, uint can_number, bool enable, bool error)
             {
-                interface_number = num1;
+                this.interface_number = interface_number;
                 device_avalaible = device;
-                can_number = num2;
+                this.can_number = can_number;
                 enable_interface = enable;
                 error_interface = error;
             }

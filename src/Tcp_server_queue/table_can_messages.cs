@@ -78,13 +78,13 @@ namespace Tcp_server_queue
             /// <summary>
             /// The parameter order (client, id, tx, mask, rx) differs from the field order above.
             /// </summary>
-            public client_messages(int num1, UInt32 num2, int num3, int num4, int num5)
+            public client_messages(int client_number, UInt32 msg_id, int tx_notification, int mask_id, int rx_Cob)
             {
-                this.client_number = num1;
-                this.msg_id = num2;
-                this.tx_notification = num3;
-                this.mask_id = num4;
-                this.rx_Cob = num5;
+                this.client_number = client_number;
+                this.msg_id = msg_id;
+                this.tx_notification = tx_notification;
+                this.mask_id = mask_id;
+                this.rx_Cob = rx_Cob;
             }
         };
     }
